@@ -121,7 +121,7 @@ internal class GasMask : UseItem
         if (!SemiFunc.MasterOnlyRPC(info))
             return;
         Show(true);
-        SlAssets.Play(CapModel.SoundOff, transform.position, pitch: 0.7f, minDistance: 15f);
+        SlAssets.Play(CapModel.SoundOff, transform.position, volume: 0.7f, maxDistance: 15f);
     }
 
     private void Show(bool show)

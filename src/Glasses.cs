@@ -98,7 +98,7 @@ internal class Glasses : UseItem
         // Only the client whose player is holding the glasses lets go of them.
         if (p && p.isLocal)
             Release(p); // let go of the glasses with the hand that had them
-        SlAssets.Play(CapModel.SoundOff, transform.position, pitch: 0.35f, minDistance: 8f);
+        SlAssets.Play(CapModel.SoundOff, transform.position, volume: 0.35f, maxDistance: 8f);
     }
 
     // knock the glasses out of the hand and say how long is left

@@ -142,7 +142,7 @@ static class LoseWearer
                 case EnemyDuck.State.Detransform:
                 case EnemyDuck.State.WaterAttackWindup:
                 case EnemyDuck.State.WaterAttackDetransform:
-                    Call(duck, "UpdateState", "DeTransform");
+                    Call(duck, "UpdateState", "Detransform");
                     break;
                 case EnemyDuck.State.LungeAttackWindup:
                 case EnemyDuck.State.LungeAttack:

@@ -78,7 +78,7 @@ internal static class PillBuilder {
         modelObject.AddComponent<MeshRenderer>().sharedMaterial = SlAssets.MakeMaterial(
             mat, "SCP-500",
             SlAssets.LoadTexture("scp500_albedo"),
-            SlAssets.LoadTexture("scp500_normal", normalMap: true));
+            SlAssets.LoadTexture("scp500_normal", linear: true));
 
         // The vanilla semi-box collider wraps the vanilla pill; resize it to our mesh.
         var semiBox = pill.transform.Find("Semi Box Collider");
@@ -89,7 +89,7 @@ internal static class PillBuilder {
         }
 
         Build.FrameIcon(pill, new Bounds(
-            new Vector3(0f, bounds.size.y * 0.5f, 0f), bounds.size), yaw: 0f, pitch: 1.15f);
+            new Vector3(0f, bounds.size.y * 0.5f, 0f), bounds.size), pitch: 0f, margin: 1.15f);
 
         pill.AddComponent<PillItem>();
 

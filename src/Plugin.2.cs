@@ -36,7 +36,7 @@ internal class Scp999 : HeldLoot
             Parts,
             ValuableVolume.Type.Small,
             Plugin.JellyValueMin.Value, Plugin.JellyValueMax.Value,
-            mass: 1f, physGrabForce: 1f);
+            boxGrow: 1f, scale: 1f);
         Build.Feel(go, "Light++", "Strong+", null);
 
         foreach (var mr in go.GetComponentsInChildren<MeshRenderer>(true))
@@ -412,10 +412,10 @@ internal class Scp294 : HeldLoot
     /// </summary>
     private const float U = 1.4f;
 
-    private static readonly Vector3 Tray = new(0.12f, 0.4725f, 0.2f) * U;
-    private static readonly Vector3 Spout = new(0.12f, 0.6f, 0.14f) * U;
-    private static readonly Vector3 SpoutHalf = new(0.15f, 0.13f, 0.12f) * U;
-    private static readonly Vector3 Nozzle = new(0.12f, 0.692f, 0.12f) * U;
+    private static readonly Vector3 Tray = new Vector3(0.12f, 0.4725f, 0.2f) * U;
+    private static readonly Vector3 Spout = new Vector3(0.12f, 0.6f, 0.14f) * U;
+    private static readonly Vector3 SpoutHalf = new Vector3(0.15f, 0.13f, 0.12f) * U;
+    private static readonly Vector3 Nozzle = new Vector3(0.12f, 0.692f, 0.12f) * U;
 
     internal static PrefabRef Prefab;
 
@@ -440,7 +440,7 @@ internal class Scp294 : HeldLoot
             Parts,
             ValuableVolume.Type.Big,
             Plugin.CoffeeValueMin.Value, Plugin.CoffeeValueMax.Value,
-            mass: 1.1f, physGrabForce: 1f);
+            boxGrow: 1.1f, scale: 1f);
         Build.Feel(go, "Heavy++", "Strong+", "Metal Hollow Big");
         var sizing = Build.LastBox;
         CandyValuables.FitBox(sizing,

@@ -118,7 +118,7 @@ internal class Resizer : UseItem
         target.massOriginal *= f * f; // half the size, a quarter of the weight
         if (target.rb)
             target.rb.mass = target.massOriginal;
-        SlAssets.Play(CandyValuables.Grab, target.transform.position, pitch: 0.8f, minDistance: 15f);
+        SlAssets.Play(CandyValuables.Grab, target.transform.position, volume: 0.8f, maxDistance: 15f);
         GameDirector.instance.CameraImpact.ShakeDistance(2f, 1f, 6f, target.transform.position, 0.1f);
     }
 

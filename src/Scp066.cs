@@ -38,7 +38,7 @@ internal class Scp066 : Creature
     {
         var item = Build.Loot("Valuable SCP-066", Build.MediumLoot, Parts,
             ValuableVolume.Type.Medium, Plugin.YarnValueMin.Value,
-            Plugin.YarnValueMax.Value, Scale: Scale);
+            Plugin.YarnValueMax.Value, scale: Scale);
         Build.Feel(item, "Light++", "Strong+", "Leather Medium");
 
         var words = item.AddComponent<SemiWorldText>();

@@ -55,7 +55,7 @@ internal class Scp1162 : HeldLoot
         center.localPosition = new Vector3(0, 0.02f, 0);
 
         go.AddComponent<Scp1162>();
-        Prefab = Build.RegisterLoot(go);
+        Prefab = Build.RegisterLoot(go, false);
     }
 
     protected override void HostWork(PlayerAvatar p)

@@ -199,7 +199,7 @@ internal class Scp504 : HeldLoot
             red.SetPixels(new[] { Color.white, Color.white, Color.white, Color.white });
             red.Apply();
             var g = GetComponentInChildren<MeshRenderer>();
-            pulpMat = SlAssets.MakeMaterial(g ? g.sharedMaterial : null, "SCP-504 Pulp", red);
+            pulpMat = SlAssets.MakeMaterial(g ? g.sharedMaterial : null, "SCP-504 Pulp", red, null);
             foreach (var prop in new[] { "_BaseColor", "_Color", "_AlbedoColor" })
                 if (pulpMat.HasProperty(prop)) pulpMat.SetColor(prop, new Color(0.62f, 0.06f, 0.03f));
         }

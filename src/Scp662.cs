@@ -22,9 +22,9 @@ internal class Scp662 : UseItem
         var prefab = Build.ShopItem(PrefabName,
             "SCP-662",
             $"A butler's hand bell. Ring it and Mr. Deeds will carry the nearest small or medium piece of loot to the extraction point.",
-            itemType: SemiFunc.itemType.healthPack,
+            type: SemiFunc.itemType.healthPack,
             priceMin: Plugin.BellPriceMin.Value, priceMax: Plugin.BellPriceMax.Value,
-            parts: Parts, inheritFrom: "Items/Item Health Pack Small", weight: 1.4f);
+            parts: Parts, basePath: "Items/Item Health Pack Small", scale: 1.4f);
         // The number of rings stays within 1 to 10 whatever the config says.
         BatteryGraft.Add(prefab, Build.Bounds(Parts).size.y * 1.4f, "SCP-662",
             Mathf.Clamp(Plugin.BellRings.Value, 1, 10));

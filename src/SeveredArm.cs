@@ -78,7 +78,7 @@ internal class SeveredArm : MonoBehaviour
             // Pads the box by 20% with at least 0.08 on each axis, e.g. a size of 0.05 becomes
             // 0.06 and then 0.08.
             scaled.size = Vector3.Max(scaled.size * 1.2f, Vector3.one * 0.08f);
-            CandyValuables.FitBox(box, scaled);
+            CandyValuables.FitBox(box, scaled, 1f);
         }
     }
 

@@ -572,7 +572,7 @@ namespace SCPItems
                 lastState = state;
             }
 
-            bool charging = state == "Buildup";
+            bool charging = state == "BuildUp";
             bool firing = state == "Shooting";
 
             SlFx.Set(inward, charging);

@@ -66,7 +66,7 @@ internal static class Weapons
         var mesh = new GameObject("SL Weapon") { layer = root.layer };
         mesh.transform.SetParent(root.transform, false);
         mesh.transform.localPosition = bottomCentre;
-        Build.Model(mesh.transform, baseMat, parts, rotate90: false, scale);
+        Build.Model(mesh.transform, baseMat, parts, centred: false, scale);
 
         return mesh;
     }
@@ -401,7 +401,7 @@ internal static class Weapons
             // Placed in world space from the item's frame, so the grip bottom lands at h whatever
             // the visual's own offset.
             holder.transform.position = go.transform.TransformPoint(new Vector3(0f, h, 0f));
-            Build.Model(holder.transform, mat, parts, rotate90: false, scale: 1.15f);
+            Build.Model(holder.transform, mat, parts, centred: false, scale: 1.15f);
 
             // The broken variant: darken a copy, never the shared material
             if (state == "Mesh Broken")

@@ -1,0 +1,108 @@
+// Stand-in for the game's level: LevelGenerator, LevelPoint, RoomVolume and RoomVolumeCheck
+// (written from the plug-in's callers; not the game's code). LevelGenerator.Generate is the host's level.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class LevelGenerator : MonoBehaviour
+{
+    public static LevelGenerator Instance;
+
+    public bool Generated;
+    public List<LevelPoint> LevelPathPoints = new();
+
+    private void Awake() => Instance = this;
+
+    // Host/test hook: a hall of five 10 m rooms along +x (truck, start room, two rooms, extraction) with a floor,
+    // outer walls, a light and two path points per room; the directors the game keeps; players standing in the
+    // truck (the first one local) until there are that many. Replaces the previous level.
+    public static LevelGenerator Generate(int players = 1)
+    {
+        if (Instance) DestroyImmediate(Instance.gameObject);
+        Single(GameDirector.instance, "Game Director");
+        Single(EnemyDirector.instance, "Enemy Director");
+        Single(RoundDirector.instance, "Round Director");
+        Single(StatsManager.instance, "Stats Manager");
+        Single(LightManager.instance, "Light Manager");
+        RunManager run = Single(RunManager.instance, "Run Manager");
+        run.levelIsLevel = true;
+        run.levelIsShop = false;
+
+        var gen = new GameObject("Level Generator").AddComponent<LevelGenerator>();
+        Transform level = gen.transform;
+        Box(level, "Floor", new Vector3(20f, -0.5f, 0f), new Vector3(50f, 1f, 10f));
+        Box(level, "Wall North", new Vector3(20f, 1.5f, 5.25f), new Vector3(50f, 3f, 0.5f));
+        Box(level, "Wall South", new Vector3(20f, 1.5f, -5.25f), new Vector3(50f, 3f, 0.5f));
+        Box(level, "Wall West", new Vector3(-5.25f, 1.5f, 0f), new Vector3(0.5f, 3f, 10f));
+        Box(level, "Wall East", new Vector3(45.25f, 1.5f, 0f), new Vector3(0.5f, 3f, 10f));
+        for (int i = 0; i < 5; i++)
+        {
+            var room = Box(level, "Room " + i, new Vector3(i * 10f, 1.5f, 0f), new Vector3(10f, 3f, 10f)).gameObject.AddComponent<RoomVolume>();
+            room.gameObject.layer = LayerMask.NameToLayer("Ignore Raycast");
+            room.GetComponent<BoxCollider>().isTrigger = true;
+            room.Truck = i == 0;
+            room.Extraction = i == 4;
+            foreach (float dx in new[] { -2.5f, 2.5f })
+            {
+                var point = PlayerAvatar.Child(room.transform, "Level Point", new Vector3(dx, -1.5f, 0f)).gameObject.AddComponent<LevelPoint>();
+                point.Room = room;
+                point.Truck = room.Truck;
+                point.inStartRoom = i == 1;
+                gen.LevelPathPoints.Add(point);
+            }
+            var light = PlayerAvatar.Child(room.transform, "Prop Light", Vector3.up * 1.4f).gameObject;
+            light.AddComponent<Light>();
+            light.AddComponent<PropLight>().levelLight = true;
+            if (room.Extraction)
+                RoundDirector.instance.extractionPointList.Add(PlayerAvatar.Part<ExtractionPoint>(room.gameObject, "Extraction Point").gameObject);
+        }
+        for (int n = GameDirector.instance.PlayerList.Count; n < players; n++)
+            PlayerAvatar.Create("Player" + (n + 1), new Vector3(0f, 0f, -2f + n), n == 0);
+        gen.Generated = true;
+        return gen;
+    }
+
+    private static T Single<T>(T existing, string name) where T : Component => existing ? existing : new GameObject(name).AddComponent<T>();
+
+    private static Transform Box(Transform parent, string name, Vector3 position, Vector3 size)
+    {
+        Transform t = PlayerAvatar.Child(parent, name, position);
+        t.gameObject.AddComponent<BoxCollider>().size = size;
+        return t;
+    }
+}
+
+public class LevelPoint : MonoBehaviour
+{
+    public bool inStartRoom, Truck;
+    public RoomVolume Room;
+}
+
+public class RoomVolume : MonoBehaviour
+{
+    internal static readonly List<RoomVolume> live = new();
+
+    public bool Truck, Extraction;
+
+    private void OnEnable() => live.Add(this);
+
+    private void OnDisable() => live.Remove(this);
+}
+
+// Finds the rooms whose volume holds this object, every frame.
+public class RoomVolumeCheck : MonoBehaviour
+{
+    public List<RoomVolume> CurrentRooms = new();
+    public bool inTruck, inExtractionPoint;
+
+    private void Update()
+    {
+        CurrentRooms.Clear();
+        foreach (RoomVolume room in RoomVolume.live)
+        {
+            Collider box = room ? room.GetComponent<Collider>() : null;
+            if (box && box.bounds.Contains(transform.position)) CurrentRooms.Add(room);
+        }
+        inTruck = CurrentRooms.Exists(r => r.Truck);
+        inExtractionPoint = CurrentRooms.Exists(r => r.Extraction);
+    }
+}
