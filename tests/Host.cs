@@ -1,0 +1,39 @@
+// The host's part in the tests: spawning as a purchase or the level would, a player grabbing and
+// letting go, the use key.
+using System.Linq;
+using REPOLib.Modules;
+using UnityEngine;
+
+namespace SCPItems.Tests;
+
+internal static class Host
+{
+    /// <summary>A shop item by its prefab name (e.g. "Item SCP 268"), spawned as a purchase is.</summary>
+    internal static GameObject Item(string name, Vector3 at) =>
+        Items.SpawnItem(Items.AllItems.First(i => i.name == name), at, Quaternion.identity);
+
+    /// <summary>Loot or a spawned-only prefab by its name (e.g. "Valuable SCP-427").</summary>
+    internal static GameObject Loot(string name, Vector3 at) =>
+        Valuables.SpawnValuable(NetworkPrefabs.AllPrefabs["Valuables/" + name], at, Quaternion.identity);
+
+    internal static void Grab(PlayerAvatar player, GameObject go)
+    {
+        player.physGrabber.Grab(go.GetComponent<PhysGrabObject>());
+        EngineLoop.Step();
+    }
+
+    internal static void Release(PlayerAvatar player)
+    {
+        player.physGrabber.ReleaseObject(-1);
+        EngineLoop.Step();
+    }
+
+    /// <summary>Presses the use (interact) key for one frame, then lets it go.</summary>
+    internal static void PressUse()
+    {
+        SemiFunc.InputHeld.Add(InputKey.Interact);
+        EngineLoop.Step();
+        SemiFunc.InputHeld.Remove(InputKey.Interact);
+        EngineLoop.Step();
+    }
+}
