@@ -47,7 +47,7 @@ public class GUISkin : Object
 public static class GUI
 {
     private static GUISkin defaultSkin;
-    private static int labelFrame = -1;
+    private static int labelFrame = -1, textureFrame = -1;
 
     public static Color color { get; set; } = Color.white;
     public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
@@ -67,7 +67,14 @@ public static class GUI
         Labels.Add(text);
     }
 
-    public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode = ScaleMode.StretchToFill) { }
+    // The textures drawn with DrawTexture during the latest frame that drew any, each with the colour it was drawn in.
+    public static readonly List<(Texture image, Color color)> Textures = new List<(Texture image, Color color)>();
+
+    public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode = ScaleMode.StretchToFill)
+    {
+        if (textureFrame != Time.frameCount) { Textures.Clear(); textureFrame = Time.frameCount; }
+        Textures.Add((image, color));
+    }
 }
 
 public static class GUIUtility
