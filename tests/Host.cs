@@ -36,4 +36,28 @@ internal static class Host
         SemiFunc.InputHeld.Remove(InputKey.Interact);
         EngineLoop.Step();
     }
+
+    /// <summary>A monster (health 1000, can be stunned): a 1 m box centred on <paramref name="at"/>.</summary>
+    internal static EnemyHealth Monster(Vector3 at)
+    {
+        var go = new GameObject("Monster");
+        go.transform.position = at;
+        go.AddComponent<BoxCollider>();
+        go.AddComponent<EnemyStateStunned>();
+        var health = go.AddComponent<EnemyHealth>();
+        health.health = 1000;
+        go.AddComponent<Enemy>();
+        EngineLoop.Step();
+        return health;
+    }
+
+    /// <summary>The holder swings a melee item at <paramref name="speed"/> m/s for one frame, then stops.</summary>
+    internal static void Swing(GameObject melee, float speed)
+    {
+        var rb = melee.GetComponent<Rigidbody>();
+        rb.linearVelocity = melee.transform.forward * speed;
+        EngineLoop.Step();
+        rb.linearVelocity = Vector3.zero;
+        EngineLoop.Step();
+    }
 }

@@ -1,6 +1,8 @@
 // Stand-in for the game's ItemGun, ItemGunBullet, ItemGunLaser and ItemMelee (written from the plug-in's callers;
 // not the game's code). A gun fires when its ItemToggle flips; each shot drains the battery, casts its bullets
-// from the muzzle and hits what they reach through the bullet's (or the laser's) HurtCollider.
+// from the muzzle and hits what they reach through the bullet's (or the laser's) HurtCollider. A melee
+// swing hits what its HurtCollider touches.
+using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 
@@ -114,12 +116,20 @@ public class ItemGun : MonoBehaviour
                 shot.bulletHit = found;
                 shot.hitPosition = found ? nearest.point : muzzle.position + direction * gunRange;
             }
+            if (bullet) Live(bullet);
             HurtCollider hurt = bullet ? bullet.GetComponentInChildren<HurtCollider>(true)
                 : laser && laser.semiLaser ? laser.semiLaser.GetComponentInChildren<HurtCollider>(true) : null;
             if (found && hurt && SemiFunc.IsMasterClientOrSingleplayer()) hurt.Hit(nearest.collider.gameObject);
         }
-        if (muzzleFlashPrefab) Instantiate(muzzleFlashPrefab, muzzle.position, muzzle.rotation);
+        if (muzzleFlashPrefab) Live(Instantiate(muzzleFlashPrefab, muzzle.position, muzzle.rotation));
         if (physGrabObject && physGrabObject.rb) physGrabObject.rb.AddForce(-muzzle.forward * gunRecoilForce, ForceMode.Impulse);
+    }
+
+    // A shot's bullet or flash copy (its prefab may be kept inactive) shows for a moment, then goes.
+    private static void Live(GameObject shot)
+    {
+        shot.SetActive(true);
+        Destroy(shot, 1f);
     }
 }
 
@@ -153,16 +163,32 @@ public class ItemMelee : MonoBehaviour
         if (!physGrabObject) physGrabObject = GetComponent<PhysGrabObject>();
     }
 
+    private readonly HashSet<GameObject> struck = new HashSet<GameObject>();
+
     // Swinging while held and moved fast enough; otherwise the hurt collider rests.
     private void Update()
     {
         if (physGrabObject && physGrabObject.grabbed && physGrabObject.rb && physGrabObject.rb.linearVelocity.magnitude >= swingSpeed)
+        {
             StateSwinging();
+            Strike();
+        }
         else
         {
             currentState = State.Idle;
             if (hurtCollider) hurtCollider.enabled = false;
+            struck.Clear();
         }
+    }
+
+    // A swing's hurt collider hits what its box touches, each thing once a swing.
+    private void Strike()
+    {
+        Collider box = hurtCollider && hurtCollider.enabled ? hurtCollider.GetComponent<Collider>() : null;
+        if (!box) return;
+        Bounds b = box.bounds;
+        foreach (Collider c in Physics.OverlapBox(b.center, b.extents, Quaternion.identity, ~0, QueryTriggerInteraction.Ignore))
+            if (!c.transform.IsChildOf(transform) && struck.Add(c.gameObject)) hurtCollider.Hit(c.gameObject);
     }
 
     public void StateSwinging()
