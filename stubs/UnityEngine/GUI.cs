@@ -67,7 +67,15 @@ public static class GUI
         Labels.Add(text);
     }
 
-    public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode = ScaleMode.StretchToFill) { }
+    // The textures drawn during the latest frame that drew any, with the colour each was drawn in.
+    public static readonly List<(Texture image, Color color)> Textures = new List<(Texture image, Color color)>();
+    private static int textureFrame = -1;
+
+    public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode = ScaleMode.StretchToFill)
+    {
+        if (textureFrame != Time.frameCount) { Textures.Clear(); textureFrame = Time.frameCount; }
+        Textures.Add((image, color));
+    }
 }
 
 public static class GUIUtility
