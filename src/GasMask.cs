@@ -161,12 +161,12 @@ internal class GasMask : UseItem
         if (player.isLocal)
             Release(player);
         Show(false);
-        // Lasts 0.8 s past MaskSeconds and the room visit 0.6 s past, for example 30.8 s and 30.6
-        // s when MaskSeconds is 30.
+        // Lasts 0.8 s past MaskSeconds and the room visit 0.5 s past (ending before the host's return
+        // at 0.6 s past), for example 30.8 s and 30.5 s when MaskSeconds is 30.
         Vanish.For(player, Plugin.MaskSeconds.Value + 0.8f);
         SlAssets.Play(CapModel.SoundOn, transform.position, player.transform, 0.8f, 15f);
         // Only the user's own client shows the white room.
         if (player.isLocal)
-            WhiteRoom.Visit(Plugin.MaskSeconds.Value + 0.6f, player.transform.position, player.transform.rotation);
+            WhiteRoom.Visit(Plugin.MaskSeconds.Value + 0.5f, player.transform.position, player.transform.rotation);
     }
 }
