@@ -656,8 +656,8 @@ internal static class Drinks
         for (int d = 0; d < Words.Length; d++)
             foreach (var w in Words[d])
             {
-                int i = padded.IndexOf(w, StringComparison.Ordinal);
-                if (i < 0) continue;
+                for (int i = padded.IndexOf(w, StringComparison.Ordinal); i >= 0; i = padded.IndexOf(w, i + 1, StringComparison.Ordinal))
+                {
                 // The message is padded with a space at each end, and no listed word starts with a
                 // space, so a match sits at index 1 or later and padded[i - 1] is always in range.
                 bool before = !char.IsLetter(padded[i - 1]);
@@ -667,6 +667,7 @@ internal static class Drinks
                 // Only a strictly longer word wins, so equal lengths keep the lower drink index.
                 // "ice tea" gives Tea, not Nitrogen, since both words have three letters.
                 if (before && after && w.Length > bestLen) { drink = d; bestLen = w.Length; }
+                }
             }
         return drink;
     }
@@ -753,6 +754,7 @@ internal class DrinkFx : MonoBehaviour
             var go = new GameObject("SCPItems Drinks");
             DontDestroyOnLoad(go);
             instance = go.AddComponent<DrinkFx>();
+            level = LevelGenerator.Instance;
         }
         return instance;
     }

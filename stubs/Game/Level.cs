@@ -23,6 +23,7 @@ public class LevelGenerator : MonoBehaviour
         Single(RoundDirector.instance, "Round Director");
         Single(StatsManager.instance, "Stats Manager");
         Single(LightManager.instance, "Light Manager");
+        Single(ItemInfoUI.instance, "Item Info UI");
         RunManager run = Single(RunManager.instance, "Run Manager");
         run.levelIsLevel = true;
         run.levelIsShop = false;
