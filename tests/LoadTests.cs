@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Logging;
 using HarmonyLib;
 using Xunit;
@@ -16,14 +17,17 @@ public class LoadTests
         Assert.DoesNotContain(log, l => l.Contains("Failed to build"));
         // Awake runs 41 builders; each logs at least one "Registered" line.
         Assert.True(log.Count(l => l.Contains("Registered ")) >= 41);
-        // Each patch method of the seven patch classes has its target patched by this plug-in.
-        var patched = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo).ToList();
-        Assert.Contains(patched, p => p.Owners.Contains(Plugin.Guid));
-        foreach (var m in new[] { "HoldToldText", "SleepMute", "HideInRange", "GiveTestItems" })
-            Assert.Contains(patched, p => p.Prefixes.Concat(p.Postfixes).Any(x => x.PatchMethod.Name == m));
-        foreach (var t in new[] { typeof(Scp1853.GunPatch), typeof(DisruptorSounds.ChargePatch), typeof(Jailbird.SwingPatch),
-                     typeof(Scp294.ChatPatch), typeof(Scp714.HurtPatch), typeof(EnemyScope) })
-            Assert.Contains(patched, p => p.Prefixes.Concat(p.Postfixes).Any(x => x.PatchMethod.DeclaringType == t));
+        // Every patch method of the seven patch classes is applied to its target.
+        var applied = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
+            .SelectMany(p => p.Prefixes.Concat(p.Postfixes)).Where(p => p.owner == Plugin.Guid)
+            .Select(p => p.PatchMethod).ToHashSet();
+        var patchMethods = new[] { typeof(Patches), typeof(Scp1853.GunPatch), typeof(DisruptorSounds.ChargePatch),
+                typeof(Jailbird.SwingPatch), typeof(Scp294.ChatPatch), typeof(Scp714.HurtPatch) }
+            .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            .Where(m => m.IsDefined(typeof(HarmonyPrefix)) || m.IsDefined(typeof(HarmonyPostfix))).ToList();
+        Assert.Equal(20, patchMethods.Count);
+        Assert.All(patchMethods, m => Assert.Contains(m, applied));
+        Assert.Contains(applied, m => m.DeclaringType == typeof(EnemyScope));
     }
 
     [Fact]
