@@ -34,6 +34,9 @@ public class LevelGenerator : MonoBehaviour
         Box(level, "Wall South", new Vector3(20f, 1.5f, -5.25f), new Vector3(50f, 3f, 0.5f));
         Box(level, "Wall West", new Vector3(-5.25f, 1.5f, 0f), new Vector3(0.5f, 3f, 10f));
         Box(level, "Wall East", new Vector3(45.25f, 1.5f, 0f), new Vector3(0.5f, 3f, 10f));
+        // The floor's top is the walkable area.
+        UnityEngine.AI.NavMesh.Areas.Clear();
+        UnityEngine.AI.NavMesh.Areas.Add(new Bounds(new Vector3(20f, 0f, 0f), new Vector3(50f, 0f, 10f)));
         for (int i = 0; i < 5; i++)
         {
             var room = Box(level, "Room " + i, new Vector3(i * 10f, 1.5f, 0f), new Vector3(10f, 3f, 10f)).gameObject.AddComponent<RoomVolume>();
