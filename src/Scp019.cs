@@ -181,7 +181,6 @@ internal class Scp019 : HeldLoot
     private void OnBroken()
     {
         if (!IsHost || !SemiFunc.RunIsLevel() || grace > 0f) return;
-        if (spills >= Plugin.PotMaxSpills.Value) return;
         // Setting 99 blocks any later tilt spill, as long as PotMaxSpills is below 99.
         spills = 99;
         Spill(transform.TransformPoint(Mouth));

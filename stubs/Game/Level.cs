@@ -1,7 +1,9 @@
 // Stand-in for the game's level: LevelGenerator, LevelPoint, RoomVolume and RoomVolumeCheck
 // (written from the plug-in's callers; not the game's code). LevelGenerator.Generate is the host's level.
 using System.Collections.Generic;
+using Photon.Pun;
 using UnityEngine;
+using UnityEngine.AI;
 
 public class LevelGenerator : MonoBehaviour
 {
@@ -23,12 +25,17 @@ public class LevelGenerator : MonoBehaviour
         Single(RoundDirector.instance, "Round Director");
         Single(StatsManager.instance, "Stats Manager");
         Single(LightManager.instance, "Light Manager");
+        Single(ItemInfoUI.instance, "Item Info UI");
+        Monsters(EnemyDirector.instance);
         RunManager run = Single(RunManager.instance, "Run Manager");
         run.levelIsLevel = true;
         run.levelIsShop = false;
 
         var gen = new GameObject("Level Generator").AddComponent<LevelGenerator>();
         Transform level = gen.transform;
+        // The hall's floor is walkable.
+        NavMesh.Areas.Clear();
+        NavMesh.Areas.Add(new Bounds(new Vector3(20f, 1.5f, 0f), new Vector3(50f, 3f, 10f)));
         Box(level, "Floor", new Vector3(20f, -0.5f, 0f), new Vector3(50f, 1f, 10f));
         Box(level, "Wall North", new Vector3(20f, 1.5f, 5.25f), new Vector3(50f, 3f, 0.5f));
         Box(level, "Wall South", new Vector3(20f, 1.5f, -5.25f), new Vector3(50f, 3f, 0.5f));
@@ -59,6 +66,50 @@ public class LevelGenerator : MonoBehaviour
             PlayerAvatar.Create("Player" + (n + 1), new Vector3(0f, 0f, -2f + n), n == 0);
         gen.Generated = true;
         return gen;
+    }
+
+    private static readonly EnemySetup[] monsters = new EnemySetup[3];
+
+    // The monsters the director may spawn: one plain setup a tier where the level has none. Each spawns one
+    // EnemyParent with an Enemy below it and its parts (health, vision, stun, investigate, nav agent, body).
+    private static void Monsters(EnemyDirector director)
+    {
+        var tiers = new[] { director.enemiesDifficulty1, director.enemiesDifficulty2, director.enemiesDifficulty3 };
+        for (int tier = 0; tier < 3; tier++)
+        {
+            if (tiers[tier].Count > 0) continue;
+            if (!monsters[tier])
+            {
+                var root = new GameObject("Enemy - Plain " + (tier + 1));
+                root.SetActive(false);
+                root.hideFlags = HideFlags.HideAndDontSave;
+                root.AddComponent<PhotonView>();
+                var parent = root.AddComponent<EnemyParent>();
+                parent.enemyName = "Plain " + (tier + 1);
+                parent.difficulty = (EnemyParent.Difficulty)tier;
+                GameObject body = PlayerAvatar.Child(root.transform, "Enemy", Vector3.zero).gameObject;
+                body.layer = LayerMask.NameToLayer("Enemy");
+                parent.Enemy = body.AddComponent<Enemy>();
+                parent.Enemy.EnemyParent = parent;
+                parent.Enemy.CenterTransform = PlayerAvatar.Child(body.transform, "Center", Vector3.up);
+                var capsule = body.AddComponent<CapsuleCollider>();
+                capsule.center = Vector3.up;
+                capsule.height = 2f;
+                capsule.radius = 0.4f;
+                body.AddComponent<Rigidbody>();
+                body.AddComponent<EnemyRigidbody>();
+                body.AddComponent<NavMeshAgent>();
+                body.AddComponent<EnemyNavMeshAgent>();
+                body.AddComponent<EnemyHealth>().health = 100 * (tier + 1);
+                body.AddComponent<EnemyVision>();
+                body.AddComponent<EnemyStateStunned>();
+                body.AddComponent<EnemyStateInvestigate>();
+                monsters[tier] = ScriptableObject.CreateInstance<EnemySetup>();
+                monsters[tier].name = "Enemy - Plain " + (tier + 1);
+                monsters[tier].spawnObjects.Add(root);
+            }
+            tiers[tier].Add(monsters[tier]);
+        }
     }
 
     private static T Single<T>(T existing, string name) where T : Component => existing ? existing : new GameObject(name).AddComponent<T>();

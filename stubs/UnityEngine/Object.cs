@@ -191,7 +191,7 @@ public class Object
             object v = f.GetValue(from);
             if (v is UnityEngine.Events.UnityEvent) v = Activator.CreateInstance(v.GetType());
             else if (v is IDictionary || v?.GetType().Name.StartsWith("HashSet") == true) continue;
-            else if (v is not null && v.GetType().IsDefined(typeof(SerializableAttribute), false) && v.GetType().IsClass)
+            else if (v is not null and not string && v.GetType().IsDefined(typeof(SerializableAttribute), false) && v.GetType().IsClass)
                 v = CloneMethod.Invoke(v, null);
             f.SetValue(to, v);
         }
