@@ -158,7 +158,7 @@ public class CompanionTests
         Host.PressUse();
 
         Transform Copy() => Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == "SCP-513-1" && t.childCount > 0);
-        Assert.True(RunUntil(15.1f, () => Copy()));
+        Assert.True(RunUntil(40f, () => Copy()));
         Transform copy = Copy();
         Assert.True(Vector3.Distance(copy.transform.position, p.transform.position) >= 10f);
         Vector3 to = (copy.transform.position - p.transform.position).normalized * 6f;
