@@ -2,6 +2,7 @@
 // and clears the scene between tests.
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using UnityEngine;
 using Xunit;
@@ -22,7 +23,9 @@ internal static class Boot
         if (loaded) return;
         loaded = true;
         Directory.CreateDirectory(ConfigDir);
-        File.WriteAllText(ConfigFile, "[SCP-268]\nSeconds = 200\n");
+        // The machines and pods a level may get at random are kept out; their tests ask for them.
+        File.WriteAllText(ConfigFile, "[SCP-268]\nSeconds = 200\n" + string.Concat(new[] { "SCP-914", "SCP-1162", "SCP-294", "SCP-131" }
+            .Select(s => "[" + s + "]\nChancePerLevel = 0\n")));
         Paths.ConfigPath = ConfigDir;
         GameHost.Boot();
         var manager = new GameObject("BepInEx_Manager") { hideFlags = HideFlags.HideAndDontSave };
@@ -33,6 +36,8 @@ internal static class Boot
     internal static PlayerAvatar Level(int players = 1)
     {
         Load();
+        // Each test draws the same random numbers whatever ran before it.
+        UnityEngine.Random.InitState(1);
         EngineLoop.ClearScene();
         GameHost.GenerateLevel(players);
         EngineLoop.Step();

@@ -27,7 +27,7 @@ public class CreatureTests
         var bubble = ai.GetComponent<SemiWorldText>();
         EngineLoop.Run(8.2f);
         Assert.NotNull(bubble.text);   // left alone near a player, it calls out
-        EngineLoop.Run(8f);
+        EngineLoop.Run(10f);           // past the quiet after its longest line (8.2 s), before the next call-out
 
         Host.Grab(player, ai);
         Assert.Contains(bubble.text, new[] { "Good. Take me to the exit.", "Carefully. My tubes are old.", "Finally. Let us leave.", "Yes. Carry me out of here." });

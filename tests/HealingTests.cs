@@ -99,11 +99,12 @@ public class HealingTests
             Host.Grab(me, book);
             Host.PressUse();
             Assert.StartsWith("You read about ", hud.messageCurrent);
-            string disease = hud.messageCurrent[15..^3];
+            string caught = "SCP-1025: " + hud.messageCurrent[15..^3];
+            int before = hud.messages.Count(m => m == caught);
             EngineLoop.Run(2.8f);
-            Assert.Equal("You read about " + disease + "...", hud.messageCurrent);
+            Assert.Equal(before, hud.messages.Count(m => m == caught));   // not before the onset
             EngineLoop.Run(0.3f);
-            Assert.Contains("SCP-1025: " + disease, hud.messages);
+            Assert.Equal(before + 1, hud.messages.Count(m => m == caught));
         }
         EngineLoop.Run(0.5f);
         Assert.False(book);

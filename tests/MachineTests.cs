@@ -70,7 +70,7 @@ public class MachineTests
             Assert.Contains(new[] { 17.5f, 22.5f, 27.5f, 32.5f }, x => Mathf.Abs(x - m.transform.position.x) < 0.01f);
             Assert.Contains("[Info:SCPItems] Placed SCP-914 in this level.", ManualLogSource.Lines.Skip(log));
         }
-        finally { Plugin.Machine914Chance.Value = Plugin.Machine1162Chance.Value = Plugin.Machine294Chance.Value = 0.25f; }
+        finally { Plugin.Machine914Chance.Value = 0f; }
     }
 
     private static Scp914 Machine914(PlayerAvatar p, int turns)
