@@ -164,6 +164,7 @@ public class FogLightSoundTests
         other.Revive(false);
         EngineLoop.Step();
         Assert.False(high.enabled);
+        Assert.Equal(other.PlayerVisionTarget.VisionTransform.position, vc.transform.position);
     }
 
     [Fact]

@@ -15,7 +15,13 @@ public class PlayerVoiceChat : MonoBehaviour
     public float clipLoudness;
     public Recorder recorder = new();
 
-    private void Update() => TransmitEnabledTick();
+    private void Update()
+    {
+        // A living player's voice comes from their head.
+        if (playerAvatar && !playerAvatar.isDisabled)
+            transform.position = playerAvatar.PlayerVisionTarget ? playerAvatar.PlayerVisionTarget.VisionTransform.position : playerAvatar.transform.position;
+        TransmitEnabledTick();
+    }
 
     public void TransmitEnabledTick()
     {
