@@ -5,22 +5,6 @@ namespace SCPItems.Tests;
 
 public class BallColaPillTests
 {
-    /// <summary>A monster standing at <paramref name="at"/>, as the enemy director lists one.</summary>
-    private static Collider Monster(Vector3 at)
-    {
-        var root = new GameObject("Enemy Test");
-        root.transform.position = at;
-        var parent = root.AddComponent<EnemyParent>();
-        var body = new GameObject("Body") { layer = LayerMask.NameToLayer("Enemy") };
-        body.transform.SetParent(root.transform, false);
-        body.AddComponent<Enemy>();
-        body.AddComponent<EnemyHealth>();
-        body.AddComponent<EnemyStateStunned>();
-        body.AddComponent<EnemyRigidbody>();
-        EnemyDirector.instance.enemiesSpawned.Add(parent);
-        return body.AddComponent<BoxCollider>();
-    }
-
     /// <summary>The ball grabbed and let go of at <paramref name="speed"/> m/s along +x.</summary>
     private static Rigidbody Throw(PlayerAvatar player, GameObject ball, float speed)
     {
@@ -45,7 +29,7 @@ public class BallColaPillTests
     {
         var player = Boot.Level();
         var ball = Host.Item("Item SCP 018", new Vector3(10f, 1f, 0f));
-        var monster = Monster(new Vector3(12f, 1f, 3f));
+        var monster = Host.Monster(new Vector3(12f, 0f, 3f)).GetComponent<Collider>();
         var health = monster.GetComponent<EnemyHealth>();
         var rb = Throw(player, ball, 8f);
 
@@ -123,7 +107,7 @@ public class BallColaPillTests
     {
         var player = Boot.Level();
         var ball = Host.Item("Item SCP 018", new Vector3(10f, 1f, 0f));
-        var monster = Monster(new Vector3(6f, 1.5f, 3f));
+        var monster = Host.Monster(new Vector3(6f, 0.5f, 3f)).CenterTransform;
         var wall = LevelGenerator.Instance.transform.Find("Wall East").GetComponent<Collider>();
         Throw(player, ball, 8f);
         Plugin.BallTargetChance.Value = 1f;

@@ -88,13 +88,8 @@ public class CandyTests
         PlayerAvatar p = Boot.Level(2);
         PlayerAvatar other = GameDirector.instance.PlayerList.First(a => a != p);
         other.transform.position = p.transform.position + Vector3.right * 0.5f;
-        var monster = new GameObject("Monster").AddComponent<EnemyParent>();
-        var health = monster.gameObject.AddComponent<EnemyHealth>();
+        var health = Host.Monster(p.PlayerVisionTarget.VisionTransform.position + Vector3.left * 0.5f).GetComponent<EnemyHealth>();
         health.health = 500;
-        monster.Enemy = new GameObject("Enemy").AddComponent<Enemy>();
-        monster.Enemy.transform.SetParent(monster.transform);
-        monster.Enemy.transform.position = p.PlayerVisionTarget.VisionTransform.position + Vector3.left * 0.5f;
-        EnemyDirector.instance.enemiesSpawned.Add(monster);
         Eat(p, "Pink");
         Assert.False(p.deadSet);
         EngineLoop.Run(1.3f);

@@ -33,17 +33,6 @@ public class CompanionTests
     private static Transform Worn(PlayerAvatar p) =>
         p.playerCosmetics.cosmeticParents.First(c => c.cosmeticType == SemiFunc.CosmeticType.Hat).parent.Find("SCP-035 (worn)");
 
-    private static EnemyStateInvestigate Monster(Vector3 at)
-    {
-        var monster = new GameObject("Monster").AddComponent<EnemyParent>();
-        var look = monster.gameObject.AddComponent<EnemyStateInvestigate>();
-        monster.Enemy = new GameObject("Enemy").AddComponent<Enemy>();
-        monster.Enemy.transform.SetParent(monster.transform);
-        monster.transform.position = at;
-        EnemyDirector.instance.enemiesSpawned.Add(monster);
-        return look;
-    }
-
     [Fact]
     public void RingSparesHalfOfEachHitThenPutsTheWearerToSleepAndSlipsOff()
     {
@@ -129,7 +118,8 @@ public class CompanionTests
         PlayerAvatar p = Boot.Level();
         p.transform.position = new Vector3(10f, 0f, 0f);
         GameObject yarn = Host.Loot("Valuable SCP-066", new Vector3(14f, 0.2f, 0f));
-        EnemyStateInvestigate look = Monster(new Vector3(40f, 0f, 0f)), beyond = Monster(new Vector3(14f, 0f, 36f));
+        var look = Host.Monster(new Vector3(40f, 0f, 0f)).GetComponent<EnemyStateInvestigate>();
+        var beyond = Host.Monster(new Vector3(14f, 0f, 36f)).GetComponent<EnemyStateInvestigate>();
 
         Assert.True(RunUntil(31f, () => yarn.GetComponent<SemiWorldText>().text == "Eric?"));
         Assert.Equal(-0.9f, yarn.GetComponent<Rigidbody>().linearVelocity.x, 0.01f);

@@ -68,7 +68,7 @@ public class CreatureTests
         var player = Boot.Level();
         player.transform.position = new Vector3(15f, 0f, 0f);
         var ai = Host.Loot("Valuable SCP-079", new Vector3(15f, 0.5f, 1f));
-        REPOLib.Modules.Enemies.SpawnEnemy(EnemyDirector.instance.enemiesDifficulty1[0], new Vector3(15f, 0f, -10f), Quaternion.identity);
+        Host.Monster(new Vector3(15f, 0f, -10f));
         Host.Grab(player, ai);
         EngineLoop.Run(11f);
         Assert.Contains("behind you", ai.GetComponent<SemiWorldText>().text);
@@ -213,7 +213,7 @@ public class CreatureTests
             foreach (var pod in pods)
                 Assert.InRange(Vector3.Distance(pod.transform.position, player.transform.position), 1.5f, 2.6f);
 
-            REPOLib.Modules.Enemies.SpawnEnemy(EnemyDirector.instance.enemiesDifficulty1[0], player.transform.position + Vector3.left * 5f, Quaternion.identity);
+            Host.Monster(player.transform.position + Vector3.left * 5f);
             Assert.Equal(0, Sounds("SCP-131 chirp"));
             Fly(pods, 0.4f);
             Assert.Equal(2, Sounds("SCP-131 chirp"));

@@ -1,6 +1,5 @@
 // Issue 9: SCP-244 vases (fog), SCP-2176 bulb (blackouts), SCP-1576 phonograph, SCP-1056 resizer, SCP-178 glasses.
 using System.Linq;
-using REPOLib.Modules;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.UI;
@@ -10,26 +9,6 @@ namespace SCPItems.Tests;
 
 public class FogLightSoundTests
 {
-    /// <summary>A monster (vision, a nav agent at speed 5, a body renderer) spawned as the enemy director does.</summary>
-    private static Enemy Monster(Vector3 at)
-    {
-        var prefab = new GameObject("Monster");
-        prefab.SetActive(false);
-        prefab.AddComponent<EnemyParent>();
-        var body = new GameObject("Enemy");
-        body.transform.SetParent(prefab.transform, false);
-        body.AddComponent<Enemy>();
-        body.AddComponent<NavMeshAgent>().speed = 5f;
-        body.AddComponent<EnemyNavMeshAgent>();
-        body.AddComponent<EnemyVision>();
-        body.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-        var setup = ScriptableObject.CreateInstance<EnemySetup>();
-        setup.spawnObjects.Add(prefab);
-        Enemy enemy = Enemies.SpawnEnemy(setup, at, Quaternion.identity)[0].Enemy;
-        Object.DestroyImmediate(prefab);
-        return enemy;
-    }
-
     /// <summary>Hard knocks until the impact detector breaks it.</summary>
     private static void Smash(GameObject go)
     {
@@ -48,8 +27,9 @@ public class FogLightSoundTests
     public void LootVaseBrokenFreezesPlayerAndMonstersForFogSeconds()
     {
         var me = Boot.Level();
-        var monster = Monster(new Vector3(12f, 0f, 2f));
-        var far = Monster(new Vector3(30f, 0f, 0f));
+        var monster = Host.Monster(new Vector3(12f, 0f, 2f));
+        var far = Host.Monster(new Vector3(30f, 0f, 0f));
+        monster.GetComponent<NavMeshAgent>().speed = far.GetComponent<NavMeshAgent>().speed = 5f;
         var vase = Host.Loot("Valuable SCP-244-A", new Vector3(10f, 0.5f, 0f));
         me.transform.position = new Vector3(9f, 0f, 0f);
         Smash(vase);
@@ -118,7 +98,7 @@ public class FogLightSoundTests
     public void BulbBrokenDarkensLightsInRadiusAndBlindsMonstersNear()
     {
         var me = Boot.Level();
-        var monster = Monster(new Vector3(12f, 1f, 0f));
+        var monster = Host.Monster(new Vector3(12f, 1f, 0f));
         EngineLoop.Run(0.1f);
         Assert.Equal(me, monster.TargetPlayerAvatar);
         Smash(Host.Loot("Valuable SCP-2176", new Vector3(10f, 0.5f, 0f)));
@@ -209,8 +189,8 @@ public class FogLightSoundTests
         var view = new GameObject("Render Texture Main").AddComponent<RenderTextureMain>();
         view.renderTexture = new RenderTexture(320, 180);
         new GameObject("World View", typeof(RectTransform)).AddComponent<RawImage>().texture = view.renderTexture;
-        var monster = Monster(new Vector3(30f, 0f, 0f));
-        var renderer = monster.GetComponent<MeshRenderer>();
+        var renderer = Host.Monster(new Vector3(30f, 0f, 0f)).gameObject.AddComponent<MeshRenderer>();
+        renderer.sharedMaterial = new Material(Shader.Find("Standard"));
         var glasses = Host.Item("Item SCP 178", new Vector3(1f, 0.5f, 0f));
         Host.Grab(me, glasses);
         Host.PressUse();
@@ -233,7 +213,8 @@ public class FogLightSoundTests
     {
         var me = Boot.Level(2);
         var other = GameDirector.instance.PlayerList.First(p => p != me);
-        var renderer = Monster(new Vector3(30f, 0f, 0f)).GetComponent<MeshRenderer>();
+        var renderer = Host.Monster(new Vector3(30f, 0f, 0f)).gameObject.AddComponent<MeshRenderer>();
+        renderer.sharedMaterial = new Material(Shader.Find("Standard"));
         var glasses = Host.Item("Item SCP 178", new Vector3(1f, 0.5f, 0f));
         glasses.GetComponent<ItemToggle>().ToggleItem(true, other.photonView.ViewID);
         EngineLoop.Run(1f);

@@ -11,16 +11,6 @@ public class HealingTests
 
     private static ItemInfoUI Hud() => new GameObject("HUD").AddComponent<ItemInfoUI>();
 
-    private static EnemyStateInvestigate Monster(Vector3 at)
-    {
-        var root = new GameObject("Monster");
-        root.transform.position = at;
-        var look = root.AddComponent<EnemyStateInvestigate>();
-        root.AddComponent<Enemy>();
-        EnemyDirector.instance.enemiesSpawned.Add(root.AddComponent<EnemyParent>());
-        return look;
-    }
-
     [Fact]
     public void LocketHealsItsHolderThenHurtsPastTheSafeTimeUntilLetGo()
     {
@@ -212,8 +202,8 @@ public class HealingTests
     {
         var me = Boot.Level();
         me.playerHealth.health = 50;
-        var heard = Monster(me.transform.position + Vector3.right * 10f);
-        var deaf = Monster(me.transform.position + Vector3.right * 14f);
+        var heard = Host.Monster(me.transform.position + Vector3.right * 10f).GetComponent<EnemyStateInvestigate>();
+        var deaf = Host.Monster(me.transform.position + Vector3.right * 14f).GetComponent<EnemyStateInvestigate>();
         Host.Grab(me, Host.Loot("Valuable SCP-999", me.transform.position + Vector3.forward));
         EngineLoop.Run(7.5f);
         Assert.Null(me.lastChatMessage);

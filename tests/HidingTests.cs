@@ -1,6 +1,5 @@
 // SCP-268 (the cap) and SCP-1499 (the gas mask): a player leaves the monsters' notice.
 using System.Linq;
-using REPOLib.Modules;
 using UnityEngine;
 using Xunit;
 
@@ -8,29 +7,16 @@ namespace SCPItems.Tests;
 
 public class HidingTests
 {
-    /// <summary>A monster with vision, a duck's states, a hunter's investigation and a grabbable body,
-    /// spawned through REPOLib as the enemy director would, 6 m from the player.</summary>
+    /// <summary>The level's monster, its body 1 m up and 6 m from the player, given a duck's states,
+    /// a hunter's investigation and a grabbable body.</summary>
     private static GameObject Monster(PlayerAvatar near)
     {
-        var prefab = new GameObject("Test Monster");
-        prefab.SetActive(false);
-        prefab.AddComponent<EnemyParent>();
-        var body = new GameObject("Enemy");
-        body.transform.SetParent(prefab.transform, false);
-        body.transform.localPosition = Vector3.up;
-        body.AddComponent<Enemy>();
-        body.AddComponent<EnemyVision>();
+        var body = Host.Monster(near.transform.position + new Vector3(6f, 1f, 0f)).gameObject;
         body.AddComponent<EnemyDuck>();
         body.AddComponent<EnemyHunter>();
-        body.AddComponent<Rigidbody>();
-        body.AddComponent<BoxCollider>();
         body.AddComponent<PhysGrabObject>();
-        body.AddComponent<EnemyRigidbody>();
-        var setup = ScriptableObject.CreateInstance<EnemySetup>();
-        setup.spawnObjects.Add(prefab);
-        var monster = Enemies.SpawnEnemy(setup, near.transform.position + Vector3.right * 6f, Quaternion.identity)[0];
         EngineLoop.Step();
-        return monster.Enemy.gameObject;
+        return body;
     }
 
     private static bool BodyShown(PlayerAvatar p) =>

@@ -37,19 +37,10 @@ internal static class Host
         EngineLoop.Step();
     }
 
-    /// <summary>A monster (health 1000, can be stunned): a 1 m box centred on <paramref name="at"/>.</summary>
-    internal static EnemyHealth Monster(Vector3 at)
-    {
-        var go = new GameObject("Monster");
-        go.transform.position = at;
-        go.AddComponent<BoxCollider>();
-        go.AddComponent<EnemyStateStunned>();
-        var health = go.AddComponent<EnemyHealth>();
-        health.health = 1000;
-        go.AddComponent<Enemy>();
-        EngineLoop.Step();
-        return health;
-    }
+    /// <summary>The level's tier-1 monster standing at <paramref name="at"/>, spawned as the director does: health 100,
+    /// a 2 m body with its centre 1 m up, and its parts (vision, stun, investigate, nav agent) on the returned Enemy.</summary>
+    internal static Enemy Monster(Vector3 at) =>
+        Enemies.SpawnEnemy(EnemyDirector.instance.enemiesDifficulty1[0], at, Quaternion.identity)[0].Enemy;
 
     /// <summary>The holder swings a melee item at <paramref name="speed"/> m/s for one frame, then stops.</summary>
     internal static void Swing(GameObject melee, float speed)

@@ -27,6 +27,14 @@ public class WeaponTests
 
     static Vector3 Ahead(ItemGun gun, float metres) => gun.gunMuzzle.position + gun.gunMuzzle.forward * metres;
 
+    /// <summary>The level's monster given 1000 health, its body centred on <paramref name="at"/>.</summary>
+    static EnemyHealth Monster(Vector3 at)
+    {
+        var health = Host.Monster(at + Vector3.down).GetComponent<EnemyHealth>();
+        health.health = 1000;
+        return health;
+    }
+
     [Fact]
     public void DisruptorChargesThenFiresOneHeavyShot()
     {
@@ -36,7 +44,7 @@ public class WeaponTests
         var value = gun.GetComponent<ItemAttributes>().item.value;
         // The handgun's $16000-20000 times 1.8, rounded to thousands.
         Assert.Equal((29000f, 36000f), (value.valueMin * 4f, value.valueMax * 4f));
-        var monster = Host.Monster(Ahead(gun, 3f));
+        var monster = Monster(Ahead(gun, 3f));
 
         Host.PressUse();
         EngineLoop.Run(2f);
@@ -62,7 +70,7 @@ public class WeaponTests
         Host.Grab(player, bird);
         var battery = bird.GetComponent<ItemBattery>();
         var at = bird.GetComponentInChildren<HurtCollider>(true).transform.position;
-        var monster = Host.Monster(at);
+        var monster = Monster(at);
         int swing = Template("Items/Item Melee Stun Baton").enemyDamage * 6;
 
         Host.Swing(bird, 8f);
@@ -72,7 +80,7 @@ public class WeaponTests
         Host.Swing(bird, 8f);
         Assert.Equal(100 - 20, other.playerHealth.health);
         other.transform.position = Vector3.zero;
-        monster.transform.position = at;
+        monster.transform.position -= Vector3.right * 5f;
 
         // Use charges it: one bar of four paid after a second, and the holder lunges forward.
         Host.PressUse();
@@ -109,7 +117,7 @@ public class WeaponTests
     {
         var player = Boot.Level();
         var gun = HeldGun(player, "Item Micro HID");
-        var monster = Host.Monster(Ahead(gun, 3f));
+        var monster = Monster(Ahead(gun, 3f));
         var inward = gun.gunMuzzle.Find("SL FX charge inward").GetComponent<ParticleSystem>();
 
         Host.PressUse();
@@ -131,7 +139,7 @@ public class WeaponTests
     {
         var player = Boot.Level();
         var a7 = HeldGun(player, "Item A7");
-        var monster = Host.Monster(Ahead(a7, 2f));
+        var monster = Monster(Ahead(a7, 2f));
         // A second shot 0.14 s after the first: inside the handgun's 0.25 s delay, past 0.45 of it.
         Host.PressUse();
         EngineLoop.Run(0.1f);
@@ -140,7 +148,7 @@ public class WeaponTests
         Assert.Equal(1000 - 2 * Mathf.RoundToInt(bullet * 1.5f), monster.health);
 
         var com45 = HeldGun(player, "Item COM-45");
-        monster = Host.Monster(Ahead(com45, 2f));
+        monster = Monster(Ahead(com45, 2f));
         Host.PressUse();
         int pellet = Template("Items/Item Gun Shotgun").enemyDamage;
         Assert.Equal(1000 - 6 * Mathf.RoundToInt(pellet * 1.3f), monster.health);
@@ -154,7 +162,7 @@ public class WeaponTests
         var bat = Host.Item(KoBat.PrefabName, Spot);
         Host.Grab(holder, bat);
         var at = bat.GetComponentInChildren<HurtCollider>(true).transform.position;
-        var monster = Host.Monster(at);
+        var monster = Monster(at);
         int own = Template("Items/Item Melee Baseball Bat").enemyDamage;
 
         Host.Swing(bat, 5f);

@@ -181,7 +181,8 @@ public class Object
     }
 
     // Runtime listeners and unserialised collections (dictionaries, sets) are not copied, as in Unity: the copy
-    // keeps the fresh ones its constructor made, or a fresh event.
+    // keeps the fresh ones its constructor made, or a fresh event. A [Serializable] class of the game's or the
+    // plug-in's gets a copy of its own.
     private static readonly MethodInfo CloneMethod = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
 
     private static void CopyFields(Component from, Component to)
@@ -191,7 +192,8 @@ public class Object
             object v = f.GetValue(from);
             if (v is UnityEngine.Events.UnityEvent) v = Activator.CreateInstance(v.GetType());
             else if (v is IDictionary || v?.GetType().Name.StartsWith("HashSet") == true) continue;
-            else if (v is not null and not string && v.GetType().IsDefined(typeof(SerializableAttribute), false) && v.GetType().IsClass)
+            else if (v is not null and not Delegate && v.GetType().IsClass && v.GetType().Assembly != typeof(object).Assembly
+                     && v.GetType().IsDefined(typeof(SerializableAttribute), false))
                 v = CloneMethod.Invoke(v, null);
             f.SetValue(to, v);
         }
