@@ -299,6 +299,9 @@ internal class Scp079 : MonoBehaviour
     private void Hit(float valueNow)
     {
         hits++;
+        // The counter is static and shared by every SCP-079. It resets only when a different
+        // LevelGenerator instance shows up.
+        if (summonLevel != LevelGenerator.Instance) { summonLevel = LevelGenerator.Instance; summonsThisLevel = 0; }
         // the hit count and the loss since he last calmed down both count;
         // each summon this level makes the next one come sooner
         int need = Mathf.Max(2, Plugin.Ai079SummonHits.Value - summonsThisLevel);
@@ -355,9 +358,6 @@ internal class Scp079 : MonoBehaviour
 
     private bool TrySummon()
     {
-        // The counter is static and shared by every SCP-079. It resets only when a different
-        // LevelGenerator instance shows up.
-        if (summonLevel != LevelGenerator.Instance) { summonLevel = LevelGenerator.Instance; summonsThisLevel = 0; }
         if (summonsThisLevel >= Plugin.Ai079SummonMax.Value) return false;
         var picked = PickEnemy(Plugin.Ai079SummonMaxTier.Value);
         if (picked == null) return false;

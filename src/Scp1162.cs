@@ -128,9 +128,7 @@ internal class Scp1162 : HeldLoot
     {
         if (!SemiFunc.MasterOnlyRPC(info)) return;
         SlAssets.Play(take, transform.position, transform, 1f, 15f);
-        var me = PlayerController.instance ? PlayerController.instance.playerAvatarScript : null;
-        // Only a local player within 6 m gets the text.
-        if (me != null && Vector3.Distance(me.transform.position, transform.position) < 6f && ItemInfoUI.instance != null)
-            ItemInfoUI.instance.ItemInfoText(null, "SCP-1162 gives back: " + what, false);
+        // Only a local player within 6 m gets the text, held for 3 s over the price message.
+        SayRPC("SCP-1162 gives back: " + what, transform.position, info);
     }
 }

@@ -50,7 +50,7 @@ public class CreatureTests
     }
 
     [Fact]
-    public void Scp079LetsOutAtMostSummonsPerLevel()
+    public void Scp079LetsOutAtMostSummonsPerLevelAndCountsAfreshOnTheNext()
     {
         var player = Boot.Level();
         player.transform.position = new Vector3(15f, 0f, 0f);
@@ -60,6 +60,14 @@ public class CreatureTests
         EngineLoop.Run(3.2f);
         Assert.Equal(3, Monsters);
         Assert.True(ai);
+
+        Boot.Level();   // a new level counts its summons afresh: two knocks of HitsToSnap (5) let nothing out
+        ai = Host.Loot("Valuable SCP-079", new Vector3(15f, 0.5f, 1f));
+        EngineLoop.Step();
+        Knock(ai, 2f);
+        Knock(ai, 2f);
+        EngineLoop.Run(3.2f);
+        Assert.Equal(0, Monsters);
     }
 
     [Fact]

@@ -144,7 +144,7 @@ public class MachineTests
         Host.Release(p);
         Assert.Equal(75, p.playerHealth.health);
         Assert.Equal(items + 1, Object.FindObjectsOfType<ItemAttributes>().Length);
-        Assert.Contains(Shown, s => s.StartsWith("SCP-1162 gives back: "));
+        Assert.StartsWith("SCP-1162 gives back: ", Shown.Last());   // read last, over the price message
 
         var loot = Valuable(Spot(jar, typeof(Scp1162), "Hole"));
         EngineLoop.Run(1f);
