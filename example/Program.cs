@@ -19,7 +19,9 @@ foreach (var dep in typeof(SCPItems.Plugin).GetCustomAttributes<BepInDependency>
     }
 
 GameHost.Boot();
-new GameObject("BepInEx_Manager").AddComponent<SCPItems.Plugin>();
+var manager = new GameObject("BepInEx_Manager");
+UnityEngine.Object.DontDestroyOnLoad(manager);   // BepInEx keeps its manager object across scene loads
+manager.AddComponent<SCPItems.Plugin>();
 GameHost.GenerateLevel(1);
 EngineLoop.Run(6f);
 

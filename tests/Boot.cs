@@ -28,7 +28,8 @@ internal static class Boot
             .Select(s => "[" + s + "]\nChancePerLevel = 0\n")));
         Paths.ConfigPath = ConfigDir;
         GameHost.Boot();
-        var manager = new GameObject("BepInEx_Manager") { hideFlags = HideFlags.HideAndDontSave };
+        var manager = new GameObject("BepInEx_Manager");
+        UnityEngine.Object.DontDestroyOnLoad(manager);   // as BepInEx keeps its manager object
         manager.AddComponent<SCPItems.Plugin>();
     }
 

@@ -64,7 +64,7 @@ public class CandyTests
     public void RainbowCandyHealsAtOnceAndOverTimeSpeedsAndShields()
     {
         PlayerAvatar p = Boot.Level();
-        var ui = new GameObject("UI").AddComponent<ItemInfoUI>();
+        var ui = ItemInfoUI.instance;
         p.playerHealth.health = 20;
         GameObject candy = Eat(p, "Rainbow");
         Assert.Equal(50, p.playerHealth.health);
@@ -103,7 +103,7 @@ public class CandyTests
     public void ThirdCandyCostsHealthAndHandsUntilTheNextLevel()
     {
         PlayerAvatar p = Boot.Level();
-        var aim = new GameObject("Aim").AddComponent<Aim>();
+        var aim = Object.FindObjectOfType<Aim>();
         p.playerHealth.health = 50;
         Eat(p, "Red");
         Eat(p, "Red");
@@ -136,16 +136,15 @@ public class CandyTests
     }
 
     [Fact]
-    public void StartWithItemsPutsOneOfEachShopItemIntoTheRun()
+    public void StartWithItemsSpawnsOneOfEachShopItemAtTheLevelStart()
     {
-        Boot.Level();
-        var manager = new GameObject("Item Manager").AddComponent<ItemManager>();
         try
         {
             Plugin.StartWithItems.Value = true;
-            manager.GetPurchasedItems();
-            Assert.Equal(19, manager.purchasedItems.Select(i => i.name).Distinct().Count());
-            Assert.Contains(manager.purchasedItems, i => i.name == "Item Jailbird");
+            Boot.Level();
+            var spawned = Object.FindObjectsOfType<ItemAttributes>().Select(i => i.item.name).ToList();
+            Assert.Equal(19, spawned.Distinct().Count());
+            Assert.Contains("Item Jailbird", spawned);
         }
         finally
         {

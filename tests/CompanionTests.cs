@@ -21,27 +21,22 @@ public class CompanionTests
         return false;
     }
 
-    /// <summary>The game's main camera at the player's eyes.</summary>
-    private static Camera Eyes(PlayerAvatar p)
-    {
-        var cam = new GameObject("Camera").AddComponent<Camera>();
-        cam.gameObject.AddComponent<CameraUtils>();
-        cam.transform.SetPositionAndRotation(p.transform.position + Vector3.up * 1.5f, p.transform.rotation);
-        return cam;
-    }
-
     private static Transform Worn(PlayerAvatar p) =>
         p.playerCosmetics.cosmeticParents.First(c => c.cosmeticType == SemiFunc.CosmeticType.Hat).parent.Find("SCP-035 (worn)");
 
     [Fact]
     public void RingSparesHalfOfEachHitThenPutsTheWearerToSleepAndSlipsOff()
     {
-        PlayerAvatar p = Boot.Level();
-        var ui = new GameObject("UI").AddComponent<ItemInfoUI>();
+        PlayerAvatar p = Boot.Level(2);
+        PlayerAvatar other = GameDirector.instance.PlayerList[1];
+        SemiUI Bar() => Object.FindObjectsOfType<SemiUI>().SingleOrDefault(u => u.name == "SCP-714 Bar");
+        var ui = ItemInfoUI.instance;
         GameObject ring = Host.Loot("Valuable SCP-714", p.transform.position + Vector3.forward);
         Host.Grab(p, ring);
         Host.PressUse();
         Assert.Equal("SCP-714: you feel safe. And tired.", ui.messageCurrent);
+        EngineLoop.Step();
+        Assert.True(Bar().shown);   // the drowsiness bar on the HUD
         Assert.False(ring.GetComponent<PhysGrabObject>().grabbed);
         p.playerHealth.Hurt(10, false);
         p.playerHealth.Hurt(1, false);
@@ -53,10 +48,12 @@ public class CompanionTests
         Assert.True(p.isTumbling);
         Assert.Equal(0.01f, PlayerController.instance.overrideSpeedMultiplier);
         Assert.False(p.voiceChat.recorder.TransmitEnabled);
+        Assert.True(other.voiceChat.recorder.TransmitEnabled);   // only the sleeper is muted
 
         EngineLoop.Run(20f);
         Assert.True(p.voiceChat.recorder.TransmitEnabled);
         Assert.Equal("SCP-714 has slipped off.", ui.messageCurrent);
+        Assert.False(Bar().shown);
         Assert.True(ring.GetComponentInChildren<Collider>().enabled);
         p.playerHealth.Hurt(10, false);
         Assert.Equal(84, p.playerHealth.health);
@@ -74,7 +71,7 @@ public class CompanionTests
         var doorRb = door.AddComponent<Rigidbody>();
         door.AddComponent<HingeJoint>().axis = Vector3.up;
         door.AddComponent<PhysGrabHinge>();
-        var ui = new GameObject("UI").AddComponent<ItemInfoUI>();
+        var ui = ItemInfoUI.instance;
         GameObject bell = Host.Item("Item SCP 662", p.transform.position + Vector3.forward * 0.5f);
         Host.Grab(p, bell);
         Host.PressUse();
@@ -141,8 +138,6 @@ public class CompanionTests
     {
         PlayerAvatar p = Boot.Level();
         p.transform.SetPositionAndRotation(new Vector3(2f, 0f, 0f), Quaternion.LookRotation(Vector3.right));
-        Camera cam = Eyes(p);
-        var glitch = cam.gameObject.AddComponent<CameraGlitch>();
         GameObject bell = Host.Loot("Valuable SCP-513", p.transform.position + Vector3.right);
         Host.Grab(p, bell);
         Host.PressUse();
@@ -153,10 +148,10 @@ public class CompanionTests
         Assert.True(Vector3.Distance(copy.transform.position, p.transform.position) >= 10f);
         Vector3 to = (copy.transform.position - p.transform.position).normalized * 6f;
         p.transform.position = copy.transform.position - to;
-        cam.transform.SetPositionAndRotation(p.transform.position + Vector3.up * 1.5f, Quaternion.LookRotation(to));
+        p.transform.rotation = Quaternion.LookRotation(to);
         EngineLoop.Run(0.3f);
         Assert.False(copy);
-        Assert.Equal(1, glitch.longGlitches);
+        Assert.Equal(1, CameraGlitch.Instance.longGlitches);
     }
 
     [Fact]
@@ -220,7 +215,6 @@ public class CompanionTests
     {
         PlayerAvatar p = Boot.Level();
         p.transform.position = new Vector3(10f, 0f, -2f);
-        Eyes(p);
         Host.Loot("Valuable SCP-035", new Vector3(10f, 0.5f, 1f));
         EngineLoop.Run(59.9f);
         Assert.Null(Worn(p));

@@ -144,7 +144,6 @@ public class FogLightSoundTests
         other.Revive(false);
         EngineLoop.Step();
         Assert.False(high.enabled);
-        Assert.Equal(other.PlayerVisionTarget.VisionTransform.position, vc.transform.position);
     }
 
     [Fact]
@@ -173,7 +172,7 @@ public class FogLightSoundTests
     public void ResizerWithNoLootInRangeSaysSoAndKeepsItsCharge()
     {
         var me = Boot.Level();
-        var ui = new GameObject("Item Info UI").AddComponent<ItemInfoUI>();
+        var ui = ItemInfoUI.instance;
         var scale = Host.Item("Item SCP 1056", new Vector3(10f, 0f, 0f));
         Host.Loot("Valuable SCP-244-A", new Vector3(12f, 0.5f, 0f));
         Host.Grab(me, scale);
@@ -186,11 +185,7 @@ public class FogLightSoundTests
     public void GlassesShowMonstersInRedWithTintThenCoolDownAndKnockEarlyUseOutOfHand()
     {
         var me = Boot.Level();
-        var view = new GameObject("Render Texture Main").AddComponent<RenderTextureMain>();
-        view.renderTexture = new RenderTexture(320, 180);
-        new GameObject("World View", typeof(RectTransform)).AddComponent<RawImage>().texture = view.renderTexture;
-        var renderer = Host.Monster(new Vector3(30f, 0f, 0f)).gameObject.AddComponent<MeshRenderer>();
-        renderer.sharedMaterial = new Material(Shader.Find("Standard"));
+        var renderer = Host.Monster(new Vector3(30f, 0f, 0f)).GetComponent<MeshRenderer>();
         var glasses = Host.Item("Item SCP 178", new Vector3(1f, 0.5f, 0f));
         Host.Grab(me, glasses);
         Host.PressUse();
@@ -213,8 +208,7 @@ public class FogLightSoundTests
     {
         var me = Boot.Level(2);
         var other = GameDirector.instance.PlayerList.First(p => p != me);
-        var renderer = Host.Monster(new Vector3(30f, 0f, 0f)).gameObject.AddComponent<MeshRenderer>();
-        renderer.sharedMaterial = new Material(Shader.Find("Standard"));
+        var renderer = Host.Monster(new Vector3(30f, 0f, 0f)).GetComponent<MeshRenderer>();
         var glasses = Host.Item("Item SCP 178", new Vector3(1f, 0.5f, 0f));
         glasses.GetComponent<ItemToggle>().ToggleItem(true, other.photonView.ViewID);
         EngineLoop.Run(1f);

@@ -9,13 +9,11 @@ public class HealingTests
 {
     private static readonly Vector3 Room2 = new(20f, 0f, 0f);
 
-    private static ItemInfoUI Hud() => new GameObject("HUD").AddComponent<ItemInfoUI>();
-
     [Fact]
     public void LocketHealsItsHolderThenHurtsPastTheSafeTimeUntilLetGo()
     {
         var me = Boot.Level();
-        var hud = Hud();
+        var hud = ItemInfoUI.instance;
         me.playerHealth.health = 10;
         GUI.Textures.Clear();
         Host.Grab(me, Host.Loot("Valuable SCP-427", me.transform.position + Vector3.forward));
@@ -39,7 +37,7 @@ public class HealingTests
     public void BearKeptAtADeadPlayersHeadRevivesThemOncePerLevel()
     {
         var me = Boot.Level(2);
-        var hud = Hud();
+        var hud = ItemInfoUI.instance;
         var other = GameDirector.instance.PlayerList[1];
         other.playerHealth.Hurt(200, false);
         var bear = Host.Loot("Valuable SCP-2295", other.playerDeathHead.transform.position + Vector3.right * 0.5f);
@@ -64,7 +62,6 @@ public class HealingTests
     public void BearUsedAtADeadPlayersHeadRevivesThemAtOnce()
     {
         var me = Boot.Level(2);
-        Hud();
         var other = GameDirector.instance.PlayerList[1];
         other.playerHealth.Hurt(200, false);
         var bear = Host.Loot("Valuable SCP-2295", me.transform.position + Vector3.forward * 3f);
@@ -81,7 +78,7 @@ public class HealingTests
     public void BookGivesItsReaderADiseaseAfterTheOnsetAndFallsApartAfterThreeReads()
     {
         var me = Boot.Level();
-        var hud = Hud();
+        var hud = ItemInfoUI.instance;
         var book = Host.Item("Item SCP 1025", me.transform.position + Vector3.forward);
         for (int i = 0; i < 3; i++)
         {
@@ -105,15 +102,17 @@ public class HealingTests
     [Fact]
     public void EachDiseaseDoesItsThing()
     {
-        var me = Boot.Level();
-        var hud = Hud();
+        var me = Boot.Level(2);
+        var other = GameDirector.instance.PlayerList[1];
+        other.transform.position = me.transform.position + Vector3.right;
+        var hud = ItemInfoUI.instance;
         var pc = PlayerController.instance;
         var book = Host.Item("Item SCP 1025", me.transform.position + Vector3.forward);
         Host.Grab(me, book);
         Func<bool>[] effect =
         [
             () => Spawned("Stun Explosion(Clone)") is { gameObject.activeSelf: true },
-            () => Spawned("Shockwave(Clone)"),
+            () => other.isTumbling,   // the shockwave reaches the one beside the reader
             () => { EngineLoop.Run(2f); return hud.messageCurrent == "ACHOO!" && !me.physGrabber.grabbedPhysGrabObject; },
             () => me.isTumbling && me.tumble.tumbleOverrideTimer > 5f,
             () => pc.overrideVoicePitch == 1.75f,
@@ -124,7 +123,7 @@ public class HealingTests
             () => pc.overrideSpeedMultiplier == 0.6f,
             () => pc.overrideSpeedMultiplier == 1.35f,
             () => GUI.Textures.Contains((Texture2D.whiteTexture, new Color(1, 1, 1, 0.97f))),
-            () => { EngineLoop.Run(1f); return pc.rb.linearVelocity.y > 3f; },
+            () => { float vy = pc.rb.linearVelocity.y; EngineLoop.Run(1f); return pc.rb.linearVelocity.y - vy > 3f; },
             () => me.playerHealth.health == 60,
         ];
         for (int i = 0; i < effect.Length; i++)

@@ -78,7 +78,7 @@ public class HidingTests
     {
         var me = Boot.Level();
         var monster = Monster(me);
-        var ui = new GameObject("Item Info UI").AddComponent<ItemInfoUI>();
+        var ui = ItemInfoUI.instance;
         var cap = Host.Item("Item SCP 268", me.transform.position + Vector3.forward);
 
         Wear(me, cap);

@@ -33,9 +33,6 @@ public class MachineTests
         try
         {
             Boot.Level();
-            var wall = new GameObject("Wall");
-            wall.transform.position = new Vector3(20f, 1.5f, 2.25f);  // 2 m north of the middle rooms' path points
-            wall.AddComponent<BoxCollider>().size = new Vector3(30f, 3f, 0.5f);
             int log = ManualLogSource.Lines.Count;
             EngineLoop.Run(1.9f);
             Assert.Empty(Machines());
@@ -44,17 +41,20 @@ public class MachineTests
             Assert.Equal(new[] { "SCP-1162", "SCP-294", "SCP-914" }, placed.Select(m => m.name.Replace("Valuable ", "").Replace("(Clone)", "")).OrderBy(n => n));
             foreach (var m in placed)
             {
-                Assert.InRange(m.transform.position.x, 15f, 35f);  // not in the truck, start room or extraction
-                Assert.InRange(m.transform.position.z, 0f, 2f);
-                Assert.True(Vector3.Dot(m.transform.forward, Vector3.back) > 0.99f);  // facing away from the wall
+                Vector3 at = m.transform.position;
+                Assert.InRange(at.x, 15f, 35f);  // not in the truck, start room or extraction
+                Assert.InRange(Mathf.Abs(at.z), 4f, 5f);  // against a side wall (inner faces at ±5)
+                Assert.True(m.transform.forward.z * -Mathf.Sign(at.z) > 0.99f);  // facing away from it
             }
+            foreach (var m in placed)  // each stands clear of the others
+                Assert.All(placed.Where(o => o != m), o => Assert.True(Vector3.Distance(m.transform.position, o.transform.position) > 1f));
             Assert.Equal(3, ManualLogSource.Lines.Skip(log).Count(l => l.Contains("against a wall")));
         }
         finally { Plugin.SpawnLootAtStart.Value = false; }
     }
 
     [Fact]
-    public void EachMachineIsRolledOnItsOwnAndStandsOnTheFloorWithNoWallNear()
+    public void EachMachineIsRolledOnItsOwn()
     {
         Boot.Level();
         EngineLoop.Run(2.1f);
@@ -67,8 +67,7 @@ public class MachineTests
             EngineLoop.Run(2.1f);
             var m = Assert.Single(Machines());
             Assert.IsType<Scp914>(m);
-            Assert.Contains(new[] { 17.5f, 22.5f, 27.5f, 32.5f }, x => Mathf.Abs(x - m.transform.position.x) < 0.01f);
-            Assert.Contains("[Info:SCPItems] Placed SCP-914 in this level.", ManualLogSource.Lines.Skip(log));
+            Assert.Contains("[Info:SCPItems] Placed SCP-914 against a wall in this level.", ManualLogSource.Lines.Skip(log));
         }
         finally { Plugin.Machine914Chance.Value = 0f; }
     }

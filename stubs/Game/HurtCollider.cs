@@ -1,5 +1,6 @@
 // Stand-in for the game's HurtCollider (written from the plug-in's callers; not the game's code).
-// Hit(target) applies one hit to what the collider touches: a monster, a player or a loose object.
+// Hit(target) applies one hit to what the collider touches: a monster, a player or a loose object. Shockwave is
+// the shockwave grenade's wave.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
@@ -68,5 +69,24 @@ public class HurtCollider : MonoBehaviour
 
         PhysGrabObject loose = target.GetComponentInParent<PhysGrabObject>();
         if (loose && loose.rb && physHitForce > 0f) loose.rb.AddForce(direction * physHitForce, ForceMode.Impulse);
+    }
+}
+
+// The shockwave grenade's wave: when it appears, on the host, its HurtCollider hits once each body its box
+// reaches, then the wave goes.
+public class Shockwave : MonoBehaviour
+{
+    private void Start()
+    {
+        Destroy(gameObject, 1f);
+        HurtCollider hurt = GetComponentInChildren<HurtCollider>();
+        Collider box = hurt ? hurt.GetComponent<Collider>() : null;
+        if (!box || !SemiFunc.IsMasterClientOrSingleplayer()) return;
+        var hit = new HashSet<Object>();
+        foreach (Collider c in Physics.OverlapBox(box.bounds.center, box.bounds.extents, Quaternion.identity, ~0, QueryTriggerInteraction.Ignore))
+        {
+            Object body = c.attachedRigidbody;
+            if (hit.Add(body ? body : c.gameObject)) hurt.Hit(c.gameObject);
+        }
     }
 }

@@ -37,6 +37,15 @@ public class ItemManager : MonoBehaviour
 
     private void Awake() => instance = this;
 
+    // The game's part at the start of a level: what was bought is spawned in a row on the truck's floor.
+    private void Start()
+    {
+        if (!SemiFunc.RunIsLevel()) return;
+        GetPurchasedItems();
+        for (int i = 0; i < purchasedItems.Count; i++)
+            REPOLib.Modules.Items.SpawnItem(purchasedItems[i], new Vector3(-4.5f + i * 0.45f, 0.3f, 3f), Quaternion.identity);
+    }
+
     // One entry per bought copy of each known item.
     public void GetPurchasedItems()
     {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.AI;
+using UnityEngine.UI;
 
 public class LevelGenerator : MonoBehaviour
 {
@@ -15,8 +16,9 @@ public class LevelGenerator : MonoBehaviour
     private void Awake() => Instance = this;
 
     // Host/test hook: a hall of five 10 m rooms along +x (truck, start room, two rooms, extraction) with a floor,
-    // outer walls, a light and two path points per room; the directors the game keeps; players standing in the
-    // truck (the first one local) until there are that many. Replaces the previous level.
+    // outer walls, a light and two path points per room, each 2.5 m from a side wall; the directors, managers and
+    // HUD the game keeps; players standing in the truck (the first one local) until there are that many. Replaces
+    // the previous level.
     public static LevelGenerator Generate(int players = 1)
     {
         if (Instance) DestroyImmediate(Instance.gameObject);
@@ -26,6 +28,8 @@ public class LevelGenerator : MonoBehaviour
         Single(StatsManager.instance, "Stats Manager");
         Single(LightManager.instance, "Light Manager");
         Single(ItemInfoUI.instance, "Item Info UI");
+        Single(ItemManager.instance, "Item Manager");
+        if (!TumbleWingsUI.instance) Hud();
         Monsters(EnemyDirector.instance);
         RunManager run = Single(RunManager.instance, "Run Manager");
         run.levelIsLevel = true;
@@ -50,7 +54,7 @@ public class LevelGenerator : MonoBehaviour
             room.Extraction = i == 4;
             foreach (float dx in new[] { -2.5f, 2.5f })
             {
-                var point = PlayerAvatar.Child(room.transform, "Level Point", new Vector3(dx, -1.5f, 0f)).gameObject.AddComponent<LevelPoint>();
+                var point = PlayerAvatar.Child(room.transform, "Level Point", new Vector3(dx, -1.5f, -dx)).gameObject.AddComponent<LevelPoint>();
                 point.Room = room;
                 point.Truck = room.Truck;
                 point.inStartRoom = i == 1;
@@ -104,12 +108,35 @@ public class LevelGenerator : MonoBehaviour
                 body.AddComponent<EnemyVision>();
                 body.AddComponent<EnemyStateStunned>();
                 body.AddComponent<EnemyStateInvestigate>();
+                body.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Monster" };
                 monsters[tier] = ScriptableObject.CreateInstance<EnemySetup>();
                 monsters[tier].name = "Enemy - Plain " + (tier + 1);
                 monsters[tier].spawnObjects.Add(root);
             }
             tiers[tier].Add(monsters[tier]);
         }
+    }
+
+    // The HUD canvas: the world view showing the main render texture, the grab hint and the tumble wings bar.
+    private static void Hud()
+    {
+        var canvas = new GameObject("HUD Canvas", typeof(RectTransform)).AddComponent<Canvas>();
+        ((RectTransform)canvas.transform).sizeDelta = new Vector2(1920f, 1080f);
+        var view = Ui<RenderTextureMain>(canvas.transform, "Render Texture Main");
+        view.renderTexture = new RenderTexture(1920, 1080);
+        Ui<RawImage>(view.transform, "World View").texture = view.renderTexture;
+        Ui<Aim>(canvas.transform, "Aim");
+        var wings = Ui<TumbleWingsUI>(canvas.transform, "Tumble Wings UI");
+        wings.imageBar = Ui<RawImage>(wings.transform, "Bar");
+        wings.rectTransformLeftWing = Ui<RawImage>(wings.transform, "Wing Left").rectTransform;
+        wings.rectTransformRightWing = Ui<RawImage>(wings.transform, "Wing Right").rectTransform;
+    }
+
+    private static T Ui<T>(Transform parent, string name) where T : Component
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        return go.AddComponent<T>();
     }
 
     private static T Single<T>(T existing, string name) where T : Component => existing ? existing : new GameObject(name).AddComponent<T>();

@@ -116,7 +116,16 @@ public class PlayerAvatar : MonoBehaviour
         foreach (SemiFunc.CosmeticType type in System.Enum.GetValues(typeof(SemiFunc.CosmeticType)))
             p.playerCosmetics.cosmeticParents.Add(new PlayerCosmetics.CosmeticParent
                 { cosmeticType = type, parent = Child(p.playerCosmetics.transform, type.ToString(), Vector3.zero) });
-        if (local) p.localCamera = Part<Camera>(root, "Camera");
+        if (local)
+        {
+            // The local player's view: the main camera at eye height, with the game's camera helpers on it.
+            p.localCamera = Part<Camera>(root, "Camera");
+            p.localCamera.gameObject.tag = "MainCamera";
+            p.localCamera.transform.localPosition = Vector3.up * 1.5f;
+            p.localCamera.gameObject.AddComponent<CameraUtils>();
+            p.localCamera.gameObject.AddComponent<CameraGlitch>();
+        }
+        else p.photonView.Owner = new Photon.Realtime.Player(GameDirector.instance ? GameDirector.instance.PlayerList.Count + 1 : 2, name);
 
         p.voiceChat = Part<PlayerVoiceChat>(root, "Voice");
         p.voiceChat.playerAvatar = p;

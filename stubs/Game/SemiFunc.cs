@@ -32,7 +32,9 @@ public static class SemiFunc
     public static PlayerAvatar PlayerAvatarGetFromPhotonID(int viewID) =>
         PlayerGetList().Find(p => p && p.photonView && p.photonView.ViewID == viewID);
 
-    public static LayerMask LayerMaskGetVisionObstruct() => LayerMask.GetMask("Default");
+    // The level's solid layers: walls and floors, loot, carts, doors and fixed grab objects.
+    public static LayerMask LayerMaskGetVisionObstruct() =>
+        LayerMask.GetMask("Default", "PhysGrabObject", "PhysGrabObjectCart", "PhysGrabObjectHinge", "StaticGrabObject");
 
     public static string InputDisplayReplaceTags(string text, string tagOpen, string tagClose) =>
         text.Replace("[interact]", tagOpen + "E" + tagClose);

@@ -1,7 +1,8 @@
 // Stand-in for the game's template prefabs and preset assets that the plug-in loads by resource path: the shop
 // items, the valuables, the prefabs they point at (bullets, flashes, explosions) and the PhysAttribute, Durability
 // and PhysAudio presets (written from the plug-in's callers; not the game's code). Every template is an inactive,
-// HideAndDontSave hierarchy, so nothing on it runs and clearing the scene spares it.
+// HideAndDontSave hierarchy, so nothing on it runs and clearing the scene spares it; the prefabs items point at
+// are active assets, whose copies come out active.
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
@@ -224,7 +225,8 @@ internal static class Templates
         Particles(wave.transform, "Shockwave Particles");
         HurtCollider push = Hurt(wave.transform, "Hurt Collider", 0, 0, Vector3.one * 6f);
         push.enemyHitForce = push.physHitForce = push.playerTumbleForce = 10f;
-        go.AddComponent<ItemGrenadeShockwave>().shockwavePrefab = wave;
+        wave.AddComponent<Shockwave>();
+        go.AddComponent<ItemGrenadeShockwave>().shockwavePrefab = Pointed(wave);
         Publish("Items/", go);
     }
 
@@ -285,7 +287,7 @@ internal static class Templates
         HurtCollider hurt = Hurt(go.transform, "Hurt Collider", enemyDamage, playerDamage, Vector3.one * 0.1f);
         hurt.enemyHitForce = hurt.physHitForce = 4f;
         hurt.playerTumbleForce = 3f;
-        return go;
+        return Pointed(go);
     }
 
     private static GameObject Flash(string name)
@@ -293,7 +295,7 @@ internal static class Templates
         GameObject go = Prefab(name);
         Particles(go.transform, "Flash Particles");
         Glow(go.transform, "Flash Light", new Color(1f, 0.8f, 0.5f), 3f);
-        return go;
+        return Pointed(go);
     }
 
     private static GameObject Explosion(string name)
@@ -302,7 +304,7 @@ internal static class Templates
         Particles(go.transform, "Explosion Particles");
         Glow(go.transform, "Explosion Light", new Color(1f, 0.6f, 0.2f), 6f);
         go.AddComponent<ParticlePrefabExplosion>().HurtCollider = Hurt(go.transform, "Hurt Collider", 50, 25, Vector3.one);
-        return go;
+        return Pointed(go);
     }
 
     // ---------- valuables ----------
@@ -374,6 +376,14 @@ internal static class Templates
         var go = new GameObject(name);
         go.SetActive(false);
         go.hideFlags = HideFlags.HideAndDontSave;
+        return go;
+    }
+
+    // A prefab the items point at: an asset, active as the game's is, so its copies come out active.
+    private static GameObject Pointed(GameObject go)
+    {
+        Resources.Keep(go);
+        go.SetActive(true);
         return go;
     }
 

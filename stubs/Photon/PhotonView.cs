@@ -28,7 +28,8 @@ public class PhotonView : MonoBehaviour
         set => viewID = value;
     }
 
-    public bool IsMine { get; set; } = true;
+    // Only views the local player owns.
+    public bool IsMine => Owner == PhotonNetwork.LocalPlayer;
 
     public Player Owner
     {

@@ -48,14 +48,15 @@ public static class EngineLoop
         for (int i = 0; i < frames; i++) Step(deltaTime);
     }
 
-    // Destroys every scene object; registered assets and template holders marked DontSave are kept.
+    // Destroys every scene object; registered assets, template holders marked DontSave and objects marked
+    // DontDestroyOnLoad are kept.
     public static void ClearScene()
     {
         Unloading = true;
         try
         {
             foreach (GameObject go in Object.Live.OfType<GameObject>())
-                if (go && go.transform.Parent is null && !go.IsAsset && (go.hideFlags & HideFlags.DontSave) != HideFlags.DontSave)
+                if (go && go.transform.Parent is null && !go.IsAsset && !go.keptOnLoad && (go.hideFlags & HideFlags.DontSave) != HideFlags.DontSave)
                     DestroyNow(go);
             pending.RemoveAll(p => !p.obj);
             Physics.Prune();

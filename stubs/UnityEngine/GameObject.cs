@@ -50,6 +50,9 @@ public class GameObject : Object
 
     public Scene scene => new(!IsAsset && !EngineLoop.Unloading);
 
+    // Marked with DontDestroyOnLoad.
+    internal bool keptOnLoad;
+
     // Part of a prefab registered with Resources: an asset, not a scene object.
     internal bool IsAsset
     {

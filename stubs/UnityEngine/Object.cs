@@ -80,8 +80,12 @@ public class Object
         if (obj) EngineLoop.DestroyNow(obj);
     }
 
-    // There is one scene and it is never swapped for another, so nothing is unloaded by a level change.
-    public static void DontDestroyOnLoad(Object target) { }
+    // A marked root object outlives scene loads: EngineLoop.ClearScene spares it.
+    public static void DontDestroyOnLoad(Object target)
+    {
+        GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+        if (go) go.keptOnLoad = true;
+    }
 
     public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 

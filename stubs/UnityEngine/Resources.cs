@@ -23,6 +23,9 @@ public static class Resources
 
     internal static bool IsRegistered(Object o) => assets.Contains(o);
 
+    // An asset that is only pointed at, not loaded by path (a prefab another prefab holds).
+    internal static void Keep(Object asset) => assets.Add(asset);
+
     private static IEnumerable<T> Matching<T>(Object asset) where T : Object
     {
         if (asset is T t) yield return t;
