@@ -11,7 +11,6 @@ public static class PhotonNetwork
 
     public static bool InRoom { get; set; }
     public static bool IsMasterClient { get; set; }
-    public static bool OfflineMode { get; set; }
     public static Player LocalPlayer { get; set; } = new Player(1, "Player", true);
     public static Room CurrentRoom { get; set; } = new Room("Room");
 

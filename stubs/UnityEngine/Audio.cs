@@ -24,14 +24,6 @@ public class AudioClip : Object
         System.Array.Copy(data, 0, this.data, start, System.Math.Min(data.Length, this.data.Length - start));
         return true;
     }
-
-    public bool GetData(float[] data, int offsetSamples)
-    {
-        int start = offsetSamples * channels;
-        if (data == null || start < 0 || start > this.data.Length) return false;
-        System.Array.Copy(this.data, start, data, 0, System.Math.Min(data.Length, this.data.Length - start));
-        return true;
-    }
 }
 
 public class AudioSource : Behaviour

@@ -31,9 +31,6 @@ public struct Bounds
     public bool Contains(Vector3 p) =>
         p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
 
-    public bool Intersects(Bounds o) =>
-        min.x <= o.max.x && max.x >= o.min.x && min.y <= o.max.y && max.y >= o.min.y && min.z <= o.max.z && max.z >= o.min.z;
-
     public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
 
     public override string ToString() => $"Center: {center}, Extents: {extents}";
@@ -45,8 +42,6 @@ public struct Rect
 
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
 
-    public float xMin { get => x; set { width += x - value; x = value; } }
-    public float yMin { get => y; set { height += y - value; y = value; } }
     public float xMax { get => x + width; set => width = value - x; }
     public float yMax { get => y + height; set => height = value - y; }
     public Vector2 center => new(x + width / 2f, y + height / 2f);

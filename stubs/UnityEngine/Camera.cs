@@ -5,7 +5,6 @@ public class Camera : Behaviour
 {
     public float fieldOfView { get; set; } = 60f;
     public float nearClipPlane { get; set; } = 0.3f;
-    public float farClipPlane { get; set; } = 1000f;
     public int cullingMask { get; set; } = -1;
     public RenderTexture targetTexture { get; set; }
 
@@ -38,6 +37,4 @@ public class Camera : Behaviour
         Vector3 v = WorldToViewportPoint(position);
         return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
     }
-
-    public void Render() { }
 }

@@ -13,7 +13,6 @@ public class Light : Behaviour
     public Color color { get; set; } = Color.white;
     public float intensity { get; set; } = 1f;
     public float range { get; set; } = 10f;
-    public float spotAngle { get; set; } = 30f;
     public LightShadows shadows { get; set; } = LightShadows.None;
     public int cullingMask { get; set; } = -1;
 }

@@ -96,7 +96,6 @@ public class Material : Object
 
     public void EnableKeyword(string keyword) => keywords.Add(keyword);
     public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-    public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     public void SetOverrideTag(string tag, string val) => tags[tag] = val;
 }
 
@@ -106,5 +105,4 @@ public class MaterialPropertyBlock
 
     public void SetColor(string name, Color value) => values[name] = value;
     public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : default;
-    public void Clear() => values.Clear();
 }

@@ -8,7 +8,6 @@ public static class Mathf
     public const float PI = MathF.PI;
     public const float Deg2Rad = MathF.PI / 180f;
     public const float Rad2Deg = 180f / MathF.PI;
-    public const float Infinity = float.PositiveInfinity;
     public const float Epsilon = float.Epsilon;
 
     public static float Abs(float f) => MathF.Abs(f);

@@ -16,7 +16,6 @@ public class Mesh : Object
     public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = (Vector2[])value.Clone(); }
     public Vector4[] tangents { get; private set; } = new Vector4[0];
     public Bounds bounds { get; set; }
-    public int vertexCount => verts.Length;
 
     // Like Unity, indices past the vertex count leave the triangles as they were.
     public int[] triangles

@@ -63,22 +63,4 @@ public static class NavMesh
 public class NavMeshAgent : Behaviour
 {
     public float speed { get; set; } = 3.5f;
-    public Vector3 velocity { get; set; }
-    public bool isStopped { get; set; }
-    public Vector3 destination { get; set; }
-    public bool hasPath { get; private set; }
-    public bool isOnNavMesh => NavMesh.SamplePosition(transform.position, out _, 0.5f, NavMesh.AllAreas);
-    public float remainingDistance => hasPath ? Vector3.Distance(transform.position, destination) : 0f;
-
-    public bool SetDestination(Vector3 target)
-    {
-        destination = target;
-        return hasPath = true;
-    }
-
-    public bool Warp(Vector3 newPosition)
-    {
-        transform.position = newPosition;
-        return true;
-    }
 }

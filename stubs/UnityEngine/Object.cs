@@ -45,8 +45,6 @@ public class Object
 
     public HideFlags hideFlags { get; set; }
 
-    public int GetInstanceID() => id;
-
     internal void MarkDestroyed()
     {
         destroyed = true;

@@ -168,14 +168,7 @@ public class ParticleSystem : Component
         internal EmissionModule(ParticleSystem s) { this.s = s; }
         public bool enabled { get => s.emissionState.enabled; set => s.emissionState.enabled = value; }
         public MinMaxCurve rateOverTime { get => s.emissionState.rateOverTime; set => s.emissionState.rateOverTime = value; }
-        public int burstCount => s.emissionState.bursts.Length;
         public void SetBursts(Burst[] bursts) => s.emissionState.bursts = (Burst[])bursts.Clone();
-        public int GetBursts(Burst[] bursts)
-        {
-            int n = System.Math.Min(bursts.Length, burstCount);
-            System.Array.Copy(s.emissionState.bursts, bursts, n);
-            return n;
-        }
     }
 
     public struct ShapeModule

@@ -80,12 +80,8 @@ public static class Physics
         else { ignored.Remove((collider1, collider2)); ignored.Remove((collider2, collider1)); }
     }
 
-    public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
-        ignored.Contains((collider1, collider2)) || ignored.Contains((collider2, collider1));
-
     public static void SendCollisionEnter(GameObject target, Collision collision) => Send(target, "OnCollisionEnter", collision);
     public static void SendCollisionStay(GameObject target, Collision collision) => Send(target, "OnCollisionStay", collision);
-    public static void SendCollisionExit(GameObject target, Collision collision) => Send(target, "OnCollisionExit", collision);
 
     // Like Unity, collision messages reach disabled scripts too, but only on an active object.
     private static void Send(GameObject target, string message, Collision collision)

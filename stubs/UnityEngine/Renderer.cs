@@ -15,7 +15,6 @@ public class Renderer : Component
     public bool forceRenderingOff { get; set; }
     public bool receiveShadows { get; set; } = true;
     public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-    public int sortingOrder { get; set; }
     public bool isVisible => false;
 
     // The arrays handed out and taken in are copies, as in Unity.
@@ -71,12 +70,6 @@ public class Renderer : Component
         if (properties != null) foreach (var kv in properties.values) block.values[kv.Key] = kv.Value;
     }
 
-    public void GetPropertyBlock(MaterialPropertyBlock dest)
-    {
-        dest.Clear();
-        if (block != null) foreach (var kv in block.values) dest.values[kv.Key] = kv.Value;
-    }
-
     protected virtual Mesh BoundsMesh
     {
         get { var f = GetComponent<MeshFilter>(); return f ? f.sharedMesh : null; }
@@ -130,7 +123,6 @@ public class LineRenderer : Renderer
     }
 
     public void SetPosition(int index, Vector3 position) => points[index] = position;
-    public Vector3 GetPosition(int index) => points[index];
 }
 
 public class TrailRenderer : Renderer

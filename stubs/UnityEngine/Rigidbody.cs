@@ -8,8 +8,6 @@ public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, Co
 // No simulation: the body holds its state, forces change its velocities and moves set the transform.
 public class Rigidbody : Component
 {
-    private bool sleeping;
-
     public Vector3 linearVelocity { get; set; }
     public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
     public Vector3 angularVelocity { get; set; }
@@ -32,14 +30,12 @@ public class Rigidbody : Component
     public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
     {
         if (isKinematic) return;
-        sleeping = false;
         linearVelocity += Change(force, mode);
     }
 
     public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
     {
         if (isKinematic) return;
-        sleeping = false;
         angularVelocity += Change(torque, mode);
     }
 
@@ -54,9 +50,7 @@ public class Rigidbody : Component
     public Vector3 GetPointVelocity(Vector3 worldPoint) =>
         linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
 
-    public void WakeUp() => sleeping = false;
-    public void Sleep() => sleeping = true;
-    public bool IsSleeping() => sleeping;
+    public void WakeUp() { }
 }
 
 public class HingeJoint : Component

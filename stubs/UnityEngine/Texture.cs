@@ -69,17 +69,12 @@ public class Texture2D : Texture
         if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color;
     }
 
-    public Color GetPixel(int x, int y) =>
-        pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
-
     public void SetPixels(Color[] colors)
     {
         for (int i = 0; i < pixels.Length && i < colors.Length; i++) pixels[i] = colors[i];
     }
 
     public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-
-    public Color32[] GetPixels32() => (Color32[])pixels.Clone();
 
     public void Apply() { }
 }

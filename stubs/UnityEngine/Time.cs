@@ -6,26 +6,22 @@ namespace UnityEngine;
 // Advanced only by EngineLoop.Step. During FixedUpdate, time and deltaTime read the fixed clock, as in Unity.
 public static class Time
 {
-    private static double frameTime, fixedClock, unscaled;
+    private static double frameTime, fixedClock;
     private static float frameDelta;
     private static bool inFixed;
 
     public static float time => (float)(inFixed ? fixedClock : frameTime);
     public static float deltaTime => inFixed ? fixedDeltaTime : frameDelta;
-    public static float unscaledTime => (float)unscaled;
     public static float unscaledDeltaTime { get; private set; }
-    public static float fixedTime => (float)fixedClock;
     public static float fixedDeltaTime { get; set; } = 0.02f;
     public static float timeScale { get; set; } = 1f;
     public static int frameCount { get; private set; }
-    public static float realtimeSinceStartup => (float)unscaled;
 
     internal static double Now => frameTime;
 
     internal static void BeginFrame(float dt)
     {
         unscaledDeltaTime = dt;
-        unscaled += dt;
         frameDelta = dt * timeScale;
         frameTime += frameDelta;
         frameCount++;

@@ -144,12 +144,6 @@ public class Transform : Component
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
     public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
-    public Vector3 TransformVector(Vector3 v)
-    {
-        Vector3 w = rot * Vector3.Scale(scale, v);
-        return par is null ? w : par.TransformVector(w);
-    }
-
     public Vector3 InverseTransformVector(Vector3 v)
     {
         Vector3 w = par is null ? v : par.InverseTransformVector(v);
