@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using REPOLib.Modules;
 using UnityEngine;
 using Xunit;
 
@@ -186,9 +187,8 @@ public class HealingTests
         var hidden = GameDirector.instance.PlayerList[2];
         foreach (var p in GameDirector.instance.PlayerList) p.playerHealth.health = 50;
         hidden.transform.position = me.transform.position + Vector3.right * 2f;
-        var wall = new GameObject("Crate").AddComponent<BoxCollider>();
-        wall.transform.position = me.transform.position + Vector3.right;
-        wall.size = new Vector3(0.2f, 3f, 1f);
+        // A television set down between the jelly and the hidden player.
+        Valuables.SpawnValuable(new PrefabRef("Valuables/04 Big/Valuable Manor Television"), me.transform.position + new Vector3(1f, 0f, 0.25f), Quaternion.identity);
         Host.Grab(me, Host.Loot("Valuable SCP-999", me.transform.position + Vector3.forward * 0.5f));
         EngineLoop.Run(4.5f);
         Assert.Equal(60, me.playerHealth.health);
