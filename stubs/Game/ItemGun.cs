@@ -116,20 +116,13 @@ public class ItemGun : MonoBehaviour
                 shot.bulletHit = found;
                 shot.hitPosition = found ? nearest.point : muzzle.position + direction * gunRange;
             }
-            if (bullet) Live(bullet);
+            if (bullet) Destroy(bullet, 1f);   // a shot shows for a moment, then goes
             HurtCollider hurt = bullet ? bullet.GetComponentInChildren<HurtCollider>(true)
                 : laser && laser.semiLaser ? laser.semiLaser.GetComponentInChildren<HurtCollider>(true) : null;
             if (found && hurt && SemiFunc.IsMasterClientOrSingleplayer()) hurt.Hit(nearest.collider.gameObject);
         }
-        if (muzzleFlashPrefab) Live(Instantiate(muzzleFlashPrefab, muzzle.position, muzzle.rotation));
+        if (muzzleFlashPrefab) Destroy(Instantiate(muzzleFlashPrefab, muzzle.position, muzzle.rotation), 1f);
         if (physGrabObject && physGrabObject.rb) physGrabObject.rb.AddForce(-muzzle.forward * gunRecoilForce, ForceMode.Impulse);
-    }
-
-    // A shot's bullet or flash copy (its prefab may be kept inactive) shows for a moment, then goes.
-    private static void Live(GameObject shot)
-    {
-        shot.SetActive(true);
-        Destroy(shot, 1f);
     }
 }
 

@@ -50,6 +50,7 @@ public class Rigidbody : Component
     public Vector3 GetPointVelocity(Vector3 worldPoint) =>
         linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
 
+    // No simulation, so a body never sleeps.
     public void WakeUp() { }
 }
 
