@@ -325,10 +325,10 @@ internal class CapItem : MonoBehaviour
 
     private void Hide(PlayerAvatar player)
     {
-        Unhide();   // normally there is nothing left over, but if there was, let go of it, properly
-        // The flashlight state is read before KeepHidden forces it hidden, so Unhide can put back
-        // what was there.
+        // The flashlight state is read before Unhide and KeepHidden touch it, so Unhide can put
+        // back what was there.
         if (player.flashlightController) flashlightWasHidden = player.flashlightController.hideFlashlight;
+        Unhide();   // normally there is nothing left over, but if there was, let go of it, properly
         KeepHidden();
     }
 

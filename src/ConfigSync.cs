@@ -115,6 +115,8 @@ internal class ConfigSync : MonoBehaviour
         }
 
         applied = host;
+        // The room now holds another host's settings, so hosting again publishes ours anew.
+        shared = null;
         Plugin.Log.LogInfo($"SCPItems: playing by the host's settings ({changed} differ from yours).");
     }
 

@@ -123,6 +123,8 @@ internal class Phonograph : UseItem
 
     private void Restore(PlayerVoiceChat vc)
     {
+        // A voice that another phonograph has taken over in the meantime is left to it.
+        if (live.Exists(p => p != this && p != null && p.routed.ContainsKey(vc))) { routed.Remove(vc); return; }
         // Filters are only disabled, not removed, so a later AddFilters turns the same components
         // back on.
         if (routed.TryGetValue(vc, out Filters f) && f != null)
@@ -156,9 +158,8 @@ internal class Phonograph : UseItem
         Unroute();
         if (crackle != null) UnityEngine.Object.Destroy(crackle.gameObject);
         crackle = null;
-        // The off sound plays only while still in a level and while this component is active and
-        // enabled.
-        if (Playing && isActiveAndEnabled) SlAssets.Play(off, transform.position, null, 0.8f);
+        // The off sound plays only while still in a level.
+        if (Playing) SlAssets.Play(off, transform.position, null, 0.8f);
     }
 
     private void OnDisable()

@@ -641,7 +641,7 @@ internal static class Drinks
         new[] { "water" },
         new[] { "helium" },
         new[] { "nitrogen", "ice" },
-        new[] { "anti-grav", "antigrav", "anti grav", "gravity", "space" },
+        new[] { "anti-grav", "antigrav", "antigravity", "anti grav", "gravity", "space" },
         new[] { "acid" }
     };
 

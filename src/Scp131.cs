@@ -366,7 +366,7 @@ namespace SCPItems
 
             facing = Vector3.zero;
             // Circle a player who is close, seen just now, and whose eyes reach the orb.
-            if (reader && fresh && dist < 4f && !Physics.Linecast(Eyes(reader), transform.position, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore))
+            if (reader && fresh && dist < 4f && CanSee(reader))
             {
                 circling = reader;
                 Stop();

@@ -291,7 +291,7 @@ internal static class SlFx {
 
 	// --- emitter recipes ---
 
-	// 0.3-0.5s shrinking balls; rate > 0 loops, 0 makes a one-shot
+	// 0.3-0.5s shrinking balls; rate > 0 loops, 0 makes a one-shot whose burst the caller sets
 	internal static Spec ShockBall(Color c, float size, float rate) => new Spec {
 		tex = "fx_shockball", lifeMin = 0.3f, lifeMax = 0.5f,
 		sizeMin = size * 0.75f, sizeMax = size, colorA = c,

@@ -119,6 +119,8 @@ namespace SCPItems
                 foreach (PlayerAvatar p in gone)
                 {
                     players.Remove(p);
+                    // Their id leaves the no-vision list too, so they are seen if they come back.
+                    if (addedToNoVision.Remove(p) && EnemyDirector.instance) EnemyDirector.instance.debugNoVision.Remove(p.steamID);
                 }
             }
 

@@ -200,6 +200,7 @@ public class CreatureTests
     {
         Boot.Load();
         Plugin.PodAlwaysSpawn.Value = true;
+        Plugin.PodHover.Value = 1f;   // below the player's eyes
         try
         {
             var player = Boot.Level();
@@ -215,11 +216,14 @@ public class CreatureTests
             {
                 var v = pod.GetComponent<Rigidbody>().linearVelocity;
                 Assert.Equal(-2.2f, v.x, 1);   // towards the player at Speed
-                Assert.InRange(pod.transform.position.y, 1.35f, 1.55f);   // HoverHeight 1.45
+                Assert.InRange(pod.transform.position.y, 0.9f, 1.1f);   // HoverHeight
             }
             Fly(pods, 5f);
             foreach (var pod in pods)
+            {
                 Assert.InRange(Vector3.Distance(pod.transform.position, player.transform.position), 1.5f, 2.6f);
+                Assert.InRange(pod.transform.position.y, 1.35f, 1.55f);   // circling at eye height (1.5 - 0.06)
+            }
 
             Host.Monster(player.transform.position + Vector3.left * 5f);
             Assert.Equal(0, Sounds("SCP-131 chirp"));
@@ -229,6 +233,7 @@ public class CreatureTests
         finally
         {
             Plugin.PodAlwaysSpawn.Value = false;
+            Plugin.PodHover.Value = 1.45f;
         }
     }
 }

@@ -131,8 +131,8 @@ public class FogLightSoundTests
     {
         var me = Boot.Level(2);
         var other = GameDirector.instance.PlayerList.First(p => p != me);
+        var far = Host.Item("Item SCP 1576", new Vector3(30f, 0.5f, 0f));
         var near = Host.Item("Item SCP 1576", new Vector3(1f, 0.5f, 0f));
-        Host.Item("Item SCP 1576", new Vector3(30f, 0.5f, 0f));
         EngineLoop.Step();
         other.PlayerDeath();
         EngineLoop.Step();
@@ -141,6 +141,12 @@ public class FogLightSoundTests
         Assert.Equal(1f, vc.audioSource.spatialBlend);
         var high = vc.GetComponent<AudioHighPassFilter>();
         Assert.True(high.enabled && vc.GetComponent<AudioDistortionFilter>().enabled && vc.GetComponent<AudioEchoFilter>().enabled);
+        // Over to the other, older phonograph: the voice keeps its filters there.
+        me.transform.position = far.transform.position;
+        EngineLoop.Step();
+        EngineLoop.Step();
+        Assert.Equal(far.transform.position + Vector3.up * 0.35f, vc.transform.position);
+        Assert.True(high.enabled);
         other.Revive(false);
         EngineLoop.Step();
         Assert.False(high.enabled);
