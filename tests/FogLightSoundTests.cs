@@ -144,7 +144,6 @@ public class FogLightSoundTests
         // Over to the other, older phonograph: the voice keeps its filters there.
         me.transform.position = far.transform.position;
         EngineLoop.Step();
-        EngineLoop.Step();
         Assert.Equal(far.transform.position + Vector3.up * 0.35f, vc.transform.position);
         Assert.True(high.enabled);
         other.Revive(false);

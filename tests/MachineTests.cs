@@ -169,7 +169,6 @@ public class MachineTests
         var cup = Pour(p, "A cup of steaming tea, please");
         Assert.Contains("SCP-294: TEA. Place a cup.", Shown);
         Assert.Equal(Drinks.Tea, typeof(Cup294).GetField("drink", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cup));
-        EngineLoop.Run(3f);
         p.ChatMessageSpeak("antigravity");
         Assert.Contains("SCP-294: ANTI-GRAVITY. Place a cup.", Shown);
     }
