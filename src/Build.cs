@@ -292,11 +292,11 @@ namespace SCPItems
                 if (!r.enabled) continue;
                 var f = r.GetComponent<MeshFilter>();
                 if (!f || !f.sharedMesh) continue;
-                Matrix4x4 toLocal2 = toLocal * r.transform.localToWorldMatrix;
+                Matrix4x4 rendererToLocal = toLocal * r.transform.localToWorldMatrix;
                 Bounds b = f.sharedMesh.bounds;
                 for (int i = 0; i < 8; i++)
                 {
-                    var c = toLocal2.MultiplyPoint3x4(b.center + Vector3.Scale(b.extents,
+                    var c = rendererToLocal.MultiplyPoint3x4(b.center + Vector3.Scale(b.extents,
                         new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f)));
                     // The first corner seeds the box; starting from a default Bounds would always
                     // take in the root's origin.

@@ -26,10 +26,10 @@ internal class DisruptorFx : MonoBehaviour
         Vector3 shotDir = hitPos - tracerEnd;
         // A zero look direction is invalid for LookRotation, so a bullet already at its hit
         // position falls back to forward.
-        Quaternion back = Quaternion.LookRotation(shotDir == Vector3.zero ? Vector3.forward : shotDir);
+        Quaternion ahead = Quaternion.LookRotation(shotDir == Vector3.zero ? Vector3.forward : shotDir);
 
         // The muzzle flash is drawn even when the shot is too short for tracers.
-        SlFx.Burst(tracerEnd, back, 1f, new (string, SlFx.Spec)[] {
+        SlFx.Burst(tracerEnd, ahead, 1f, new (string, SlFx.Spec)[] {
             ("muzzle", SlFx.Flash(new Color(0.6f, 0.85f, 1f), 0.35f)),
         });
         // Shots shorter than 0.1 m (squared 0.01) get no tracers or impact burst.

@@ -40,7 +40,7 @@ internal class LevelExtras : MonoBehaviour
         if (points == null || points.Count == 0) return false;
         // Walls are searched on the Default layer only, while the clearance check tests the
         // vision-obstruct layers.
-        int mask = LayerMask.GetMask("Default"), up = (int)SemiFunc.LayerMaskGetVisionObstruct();
+        int mask = LayerMask.GetMask("Default"), obstruct = SemiFunc.LayerMaskGetVisionObstruct();
         // After 40 unusable picks, the search falls back to plain floor placement.
         for (int tries = 0; tries < 40; tries++)
         {
@@ -77,7 +77,7 @@ internal class LevelExtras : MonoBehaviour
             spot.y = floor.point.y + 0.03f;
             // The box is centred half.y + 0.05 above the spot, so its bottom sits clear of the
             // floor it stands on.
-            if (Physics.CheckBox(spot + Vector3.up * (half.y + 0.05f), half, rot, up, QueryTriggerInteraction.Ignore)) continue;
+            if (Physics.CheckBox(spot + Vector3.up * (half.y + 0.05f), half, rot, obstruct, QueryTriggerInteraction.Ignore)) continue;
             Build.Spawn(prefab, spot, rot);
             Plugin.Log.LogInfo("Placed " + label + " against a wall in this level.");
             return true;
@@ -91,7 +91,7 @@ internal class LevelExtras : MonoBehaviour
     {
         System.Collections.Generic.List<LevelPoint> points = LevelGenerator.Instance ? LevelGenerator.Instance.LevelPathPoints : null;
         if (points == null || points.Count == 0) return false;
-        int mask = (int)SemiFunc.LayerMaskGetVisionObstruct();
+        int mask = SemiFunc.LayerMaskGetVisionObstruct();
         // Up to 30 picks, each with a random quarter-turn rotation.
         for (int tries = 0; tries < 30; tries++)
         {
