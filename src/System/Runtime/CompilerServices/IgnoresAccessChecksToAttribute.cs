@@ -17,14 +17,3 @@ namespace System.Runtime.CompilerServices {
         public IgnoresAccessChecksToAttribute(string assemblyName) { }
     }
 }
-
-namespace SCPItems {
-    internal enum Candy {
-        Red,
-        Green,
-        Yellow,
-        Blue,
-        Rainbow,
-        Pink,
-    }
-}

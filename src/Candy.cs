@@ -1,0 +1,10 @@
+namespace SCPItems {
+    internal enum Candy {
+        Red,
+        Green,
+        Yellow,
+        Blue,
+        Rainbow,
+        Pink,
+    }
+}
