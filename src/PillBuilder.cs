@@ -40,16 +40,16 @@ internal static class PillBuilder {
         pill.name = PrefabName;
         var layer = pill.layer;
 
-        var healthPackHealthPack = pill.GetComponent<ItemHealthPack>();
+        var itemHealthPack = pill.GetComponent<ItemHealthPack>();
         Material mat = null;
-        if (healthPackHealthPack) {
-            if (healthPackHealthPack.mesh)
-                mat = healthPackHealthPack.mesh.sharedMaterial;
-            if (healthPackHealthPack.propLight && healthPackHealthPack.propLight.lightComponent)
-                healthPackHealthPack.propLight.lightComponent.enabled = false;
+        if (itemHealthPack) {
+            if (itemHealthPack.mesh)
+                mat = itemHealthPack.mesh.sharedMaterial;
+            if (itemHealthPack.propLight && itemHealthPack.propLight.lightComponent)
+                itemHealthPack.propLight.lightComponent.enabled = false;
             // The material is read before the health pack script is removed. DestroyImmediate
             // takes it off now, so the registered prefab has no healing behaviour of its own.
-            UnityEngine.Object.DestroyImmediate(healthPackHealthPack);
+            UnityEngine.Object.DestroyImmediate(itemHealthPack);
         }
         foreach (var r in pill.GetComponentsInChildren<Renderer>(true)) {
             // If the health pack gave no material, the first mesh renderer's material becomes the
