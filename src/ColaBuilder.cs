@@ -45,10 +45,10 @@ internal static class ColaBuilder
         // Keep the pack's frame, drop its own look and health pack behaviour.
         var pack = obj.GetComponent<ItemHealthPack>();
         // If the pack has no mesh, the first MeshRenderer found below is used instead.
-        Material frame = null;   // the pack's own material, the base for the cola's
+        Material packMaterial = null;   // the pack's own material, the base for the cola's
         if (pack)
         {
-            if (pack.mesh) frame = pack.mesh.sharedMaterial;
+            if (pack.mesh) packMaterial = pack.mesh.sharedMaterial;
             if (pack.propLight && pack.propLight.lightComponent) pack.propLight.lightComponent.enabled = false;
             // DestroyImmediate removes the component now rather than at the end of the frame,
             // before the rest of the setup.
@@ -58,7 +58,7 @@ internal static class ColaBuilder
         // Switch off the pack's own renderers, lights and particles.
         foreach (var r in obj.GetComponentsInChildren<Renderer>(true))
         {
-            if (!frame && r is MeshRenderer) frame = r.sharedMaterial;
+            if (!packMaterial && r is MeshRenderer) packMaterial = r.sharedMaterial;
             r.enabled = false;
         }
         foreach (var l in obj.GetComponentsInChildren<Light>(true)) l.enabled = false;
@@ -75,7 +75,7 @@ internal static class ColaBuilder
         // Puts the bottle's bottom centre on the item's origin.
         model.transform.localPosition = new Vector3(-b.center.x, -b.min.y, -b.center.z);
         model.AddComponent<MeshFilter>().sharedMesh = Mesh;
-        model.AddComponent<MeshRenderer>().sharedMaterial = SlAssets.MakeMaterial(frame, "SCP-207",
+        model.AddComponent<MeshRenderer>().sharedMaterial = SlAssets.MakeMaterial(packMaterial, "SCP-207",
             SlAssets.LoadTexture("scp207_albedo", false), SlAssets.LoadTexture("scp207_normal", true));
 
         // The pack's own box collider was sized to the pack; fit it to the bottle.
