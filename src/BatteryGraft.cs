@@ -9,10 +9,10 @@ using UnityEngine;
 /// </summary>
 internal static class BatteryGraft
 {
-    /// <param name="cap">What the battery goes on.</param>
-    /// <param name="capHeight">That cap's full height, in metres.</param>
+    /// <param name="prefab">What the battery goes on.</param>
+    /// <param name="height">That item's full height, in metres.</param>
     /// <param name="bars">0 keeps the duck's value.</param>
-    internal static ItemBattery Add(GameObject cap, float capHeight, string label, int bars = 0, bool chargeable = true)
+    internal static ItemBattery Add(GameObject prefab, float height, string label, int bars = 0, bool chargeable = true)
     {
         // Loaded on every call. Without the duck or its battery, the item gets none and the call
         // returns null.
@@ -25,12 +25,12 @@ internal static class BatteryGraft
             return null;
         }
 
-        // The local transform is kept, so the battery sits on the cap as it sat on the duck.
-        var battery = Object.Instantiate(sourceBattery.gameObject, cap.transform, false);
+        // The local transform is kept, so the battery sits on the item as it sat on the duck.
+        var battery = Object.Instantiate(sourceBattery.gameObject, prefab.transform, false);
         battery.name = sourceBattery.name;
 
         // Everything the script points at, copied and re-aimed at the new hierarchy.
-        var a = cap.AddComponent<ItemBattery>();
+        var itemBattery = prefab.AddComponent<ItemBattery>();
         // Assets with no transform are shared as they are. Objects under the duck's battery are
         // re-aimed at the same path in the copy, and ones elsewhere on the duck become null. Value
         // types and strings are copied, and other references keep their defaults.
@@ -45,36 +45,36 @@ internal static class BatteryGraft
                 var transform = (obj as Component)?.transform ?? (obj as GameObject)?.transform;
                 if (!transform) // assets are shared as they are
                 {
-                    f.SetValue(a, value);
+                    f.SetValue(itemBattery, value);
                     continue;
                 }
                 var path = PathUnder(transform, sourceBattery);
-                if (path == null) { f.SetValue(a, null); continue; }
+                if (path == null) { f.SetValue(itemBattery, null); continue; }
                 var peer = path.Length == 0 ? battery.transform : battery.transform.Find(path);
                 object target = null;
                 // If the path is missing in the copy, the field becomes null.
-                if (peer) target = obj is GameObject ? (object)peer.gameObject
+                if (peer) target = obj is GameObject ? peer.gameObject
                                  : obj is Transform ? peer
                                  : peer.GetComponent(obj.GetType());
-                f.SetValue(a, target);
+                f.SetValue(itemBattery, target);
             }
             else if (f.FieldType.IsValueType || f.FieldType == typeof(string))
-                f.SetValue(a, value);
+                f.SetValue(itemBattery, value);
         }
 
         // ...then this item's own settings.
-        a.autoDrain = false;
-        a.batteryActive = false;
-        a.onlyShowWhenItemToggleIsOn = false;
-        a.isUnchargable = !chargeable;
-        if (bars > 0) a.batteryBars = bars;
+        itemBattery.autoDrain = false;
+        itemBattery.batteryActive = false;
+        itemBattery.onlyShowWhenItemToggleIsOn = false;
+        itemBattery.isUnchargable = !chargeable;
+        if (bars > 0) itemBattery.batteryBars = bars;
 
-        a.batteryLife = 100f;
-        // Lifts the display to at least 0.15 m above the cap. A 0.3 m cap gives at least 0.45.
-        a.upOffset = Mathf.Max(a.upOffset, capHeight + 0.15f);
+        itemBattery.batteryLife = 100f;
+        // Lifts the display to at least 0.15 m above the item. A 0.3 m item gives at least 0.45.
+        itemBattery.upOffset = Mathf.Max(itemBattery.upOffset, height + 0.15f);
         // Falls back to the copied battery if the duck's transform did not map.
-        if (!a.batteryTransform) a.batteryTransform = battery.transform;
-        return a;
+        if (!itemBattery.batteryTransform) itemBattery.batteryTransform = battery.transform;
+        return itemBattery;
     }
 
     /// <summary>A transform's path from the root it is under, <c>""</c> if it <i>is</i> the root, <c>null</c> if it is not under it.</summary>
