@@ -94,13 +94,13 @@ internal class CapItem : MonoBehaviour
         if (valuable) valuable.hasHealth = false;
     }
 
-    /// <summary>
-    /// WearCost treats a setting below 1 as 1. With 4 wears per charge, one wearing costs 25; with
-    /// 1 wear it costs the full 100.
-    /// </summary>
     private bool IsHost => SemiFunc.IsMasterClientOrSingleplayer();
 
     /// <summary>The share of a full charge that one wearing costs.</summary>
+    /// <remarks>
+    /// WearCost treats a setting below 1 as 1. With 4 wears per charge, one wearing costs 25; with
+    /// 1 wear it costs the full 100.
+    /// </remarks>
     private static float WearCost => 100f / Mathf.Max(1, Plugin.CapWearsPerCharge.Value);
 
     /// <summary>Is there enough charge in this to wear?</summary>
@@ -295,7 +295,7 @@ internal class CapItem : MonoBehaviour
         Hide(player);
         SlAssets.Play(CapModel.SoundOn, player.transform.position, player.transform,
             player.isLocal ? 0.8f : 1f, 15f);
-        GameDirector.instance.CameraImpact.ShakeDistance(3f, 1f, 6f, transform.position, VoiceGrace);
+        GameDirector.instance.CameraImpact.ShakeDistance(3f, 1f, 6f, transform.position, 0.15f);
     }
 
     [PunRPC]
@@ -375,7 +375,7 @@ internal class CapItem : MonoBehaviour
     {
         // Only the renderer named "SCP-268 Model" is switched.
         foreach (var r in renderers)
-            if (r && r.name == "SCP-268 Model") r.enabled = show;
+            if (r && r.name == CapBuilder.ModelName) r.enabled = show;
         // All colliders go, so the worn cap cannot be grabbed or bumped.
         foreach (var c in colliders) if (c) c.enabled = show;
     }
