@@ -18,11 +18,11 @@ internal class Glasses : UseItem
     private bool on;
     private PlayerAvatar wearer;
     private GameObject worn;
+    private float nextMark;
     /// <summary>
     /// Host-side time stamps: until is when the glasses come off, readyAt is when they may be worn
     /// again.
     /// </summary>
-    private float nextMark;
     private float until;
     private float readyAt;
 
@@ -40,9 +40,9 @@ internal class Glasses : UseItem
         Build.Register(obj, "SCP-178");
     }
 
-    // host only: one wearer at a time
     private float readyIn;
 
+    // host only: one wearer at a time
     protected override bool HostUse(PlayerAvatar player, out int data)
     {
         data = 0;
