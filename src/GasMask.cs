@@ -110,8 +110,7 @@ internal class GasMask : UseItem
         Vector3 f = facing * Vector3.forward; // the way the user was facing, not where the item happened to point
         f.y = 0f;
         f = f.sqrMagnitude > 0.01f ? f.normalized : Vector3.forward;
-        Vector3 at2 = at + f * 0.4f + Vector3.up * 0.7f;
-        physGrabObject.Teleport(at2, Quaternion.LookRotation(f));
+        physGrabObject.Teleport(at + f * 0.4f + Vector3.up * 0.7f, Quaternion.LookRotation(f));
         physGrabObject.rb.linearVelocity = Vector3.up * 1.5f + f;
     }
 

@@ -408,13 +408,13 @@ internal class GunEquipSound : MonoBehaviour
 {
     public string clip;
     PhysGrabObject pgo;
-    bool was;
+    bool wasHeld;
     void Awake() => pgo = GetComponent<PhysGrabObject>();
     void Update()
     {
         bool held = pgo && pgo.grabbed;
-        if (held && !was) SlAssets.Play(SlAssets.LoadSoundCached(clip), transform.position, transform, 0.6f, 10f);
-        was = held;
+        if (held && !wasHeld) SlAssets.Play(SlAssets.LoadSoundCached(clip), transform.position, transform, 0.6f, 10f);
+        wasHeld = held;
     }
 }
 

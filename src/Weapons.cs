@@ -24,7 +24,7 @@ internal static class Weapons
         // The fallbacks stand when the base has no value, or when its valueMax is zero or less.
         var min = fallbackMin;
         var max = fallbackMax;
-        var value = baseItem!.value;
+        var value = baseItem.value;
         if (value && value.valueMax > 0f)
         {
             // Price at the shop rate, scaled, then rounded to whole thousands. For example,
