@@ -75,23 +75,23 @@ internal class Scp999 : HeldLoot
         for (int i = 0; i < clips.Length; i++)
             clips[i] = SlAssets.LoadSound("scp999_squish" + (i + 1));
 
-        var heavy = ScriptableObject.CreateInstance<PhysAudio>();
-        heavy.name = "SCP-999 Squish";
-        heavy.impactLight = Make(0.25f, 1.25f);
-        heavy.impactMedium = Make(0.4f, 1.05f);
-        heavy.impactHeavy = Make(0.55f, 0.9f);
+        var preset = ScriptableObject.CreateInstance<PhysAudio>();
+        preset.name = "SCP-999 Squish";
+        preset.impactLight = Make(0.25f, 1.25f);
+        preset.impactMedium = Make(0.4f, 1.05f);
+        preset.impactHeavy = Make(0.55f, 0.9f);
 
         var orig = phys.audioPreset;
         // Break and destroy sounds are taken from the existing preset, or fall back to the impact
         // sounds when there is none, so none is left empty.
-        heavy.breakLight = orig ? orig.breakLight : heavy.impactLight;
-        heavy.breakMedium = orig ? orig.breakMedium : heavy.impactMedium;
-        heavy.breakHeavy = orig ? orig.breakHeavy : heavy.impactHeavy;
-        heavy.destroy = orig ? orig.destroy : heavy.impactHeavy;
+        preset.breakLight = orig ? orig.breakLight : preset.impactLight;
+        preset.breakMedium = orig ? orig.breakMedium : preset.impactMedium;
+        preset.breakHeavy = orig ? orig.breakHeavy : preset.impactHeavy;
+        preset.destroy = orig ? orig.destroy : preset.impactHeavy;
 
-        Object.DontDestroyOnLoad(heavy);
-        heavy.hideFlags = HideFlags.HideAndDontSave;
-        phys.audioPreset = heavy;
+        Object.DontDestroyOnLoad(preset);
+        preset.hideFlags = HideFlags.HideAndDontSave;
+        phys.audioPreset = preset;
         phys.audioPresetPitch = 1f;
     }
 
@@ -442,16 +442,16 @@ internal class Scp294 : HeldLoot
             Plugin.CoffeeValueMin.Value, Plugin.CoffeeValueMax.Value,
             boxGrow: 1.1f, scale: 1f);
         Build.Feel(go, "Heavy++", "Strong+", "Metal Hollow Big");
-        var sizing = Build.LastBox;
-        CandyValuables.FitBox(sizing,
+        var box = Build.LastBox;
+        CandyValuables.FitBox(box,
             new Bounds(new Vector3(0f, 0.235f, -0.07f) * U,
                        new Vector3(0.8f, 0.47f, 0.6f) * U), 1f);
 
-        Scp914.Wall(sizing, new Vector3(0f, 1.185f, -0.07f) * U, new Vector3(0.8f, 0.83f, 0.6f) * U);
-        Scp914.Wall(sizing, new Vector3(0f, 0.62f, -0.17f) * U, new Vector3(0.8f, 0.3f, 0.4f) * U);
-        Scp914.Wall(sizing, new Vector3(-0.22f, 0.62f, 0.13f) * U, new Vector3(0.36f, 0.3f, 0.2f) * U);
-        Scp914.Wall(sizing, new Vector3(0.34f, 0.62f, 0.13f) * U, new Vector3(0.12f, 0.3f, 0.2f) * U);
-        Scp914.Wall(sizing, Tray, new Vector3(0.34f, 0.025f, 0.34f) * U);
+        Scp914.Wall(box, new Vector3(0f, 1.185f, -0.07f) * U, new Vector3(0.8f, 0.83f, 0.6f) * U);
+        Scp914.Wall(box, new Vector3(0f, 0.62f, -0.17f) * U, new Vector3(0.8f, 0.3f, 0.4f) * U);
+        Scp914.Wall(box, new Vector3(-0.22f, 0.62f, 0.13f) * U, new Vector3(0.36f, 0.3f, 0.2f) * U);
+        Scp914.Wall(box, new Vector3(0.34f, 0.62f, 0.13f) * U, new Vector3(0.12f, 0.3f, 0.2f) * U);
+        Scp914.Wall(box, Tray, new Vector3(0.34f, 0.025f, 0.34f) * U);
         go.AddComponent<Scp294>();
         Prefab = Build.RegisterLoot(go, false);
     }
@@ -478,10 +478,9 @@ internal class Scp294 : HeldLoot
             // This material is created once per machine and destroyed in OnDestroy.
             stream.material = new Material(Shader.Find("Sprites/Default"));
         }
-        const float a = 0.9f;
         // The index arrives over the network, so it is clamped before use.
         var colour = Drinks.Colours[Mathf.Clamp(drink, 0, Drinks.Colours.Length - 1)];
-        stream.startColor = stream.endColor = new Color(colour.r, colour.g, colour.b, a);
+        stream.startColor = stream.endColor = new Color(colour.r, colour.g, colour.b, 0.9f);
         stream.SetPosition(0, Nozzle);
         // Positions are local to the machine, because useWorldSpace is off and the stream is
         // parented to it. The stream therefore follows the machine when it is carried.
@@ -492,14 +491,14 @@ internal class Scp294 : HeldLoot
 
     private void LateUpdate()
     {
-        // The bool cast uses Unity's check, which is false once the object is destroyed.
-        if (!(bool)stream || !stream.enabled) return;
+        // Unity's check on stream is false once it is destroyed.
+        if (!stream || !stream.enabled) return;
         if ((streamLeft -= Time.deltaTime) <= 0f) stream.enabled = false;
     }
 
     private void OnDestroy()
     {
-        if ((bool)stream && (bool)stream.sharedMaterial) Destroy(stream.sharedMaterial);
+        if (stream && stream.sharedMaterial) Destroy(stream.sharedMaterial);
     }
 
     // ── Orders: in chat, server side ─────────────────────────────
