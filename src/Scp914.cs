@@ -76,10 +76,10 @@ namespace SCPItems {
                 Vector3 mp = model.localPosition;
                 model.localPosition = new Vector3(mp.x, mp.y, ModelZ);
                 // The mesh's knob is replaced by a built one; its button moves onto the body.
-                Transform magnet = model.Find("scp914_knob");
+                Transform meshKnob = model.Find("scp914_knob");
                 // Removed at once rather than at the end of the frame, so it is gone before the
                 // prefab is registered.
-                if (magnet) { Object.DestroyImmediate(magnet.gameObject); }
+                if (meshKnob) { Object.DestroyImmediate(meshKnob.gameObject); }
                 Transform btn = model.Find("scp914_button");
                 if (btn) {
                     btn.SetParent(obj.transform, false);
@@ -471,10 +471,10 @@ namespace SCPItems {
                 GameObject duck = Resources.Load<GameObject>("Items/Item Rubber Duck");
                 ParticleScriptExplosion src = duck ? duck.GetComponentInChildren<ParticleScriptExplosion>(true) : null;
                 if (!src) { return; }
-                GameObject dummy = new GameObject("SCPItems Explosions");
+                GameObject holder = new GameObject("SCPItems Explosions");
                 // Kept across scene loads so the static reference stays valid.
-                Object.DontDestroyOnLoad(dummy);
-                boom = dummy.AddComponent<ParticleScriptExplosion>();
+                Object.DontDestroyOnLoad(holder);
+                boom = holder.AddComponent<ParticleScriptExplosion>();
                 FieldCopy.Values(src, boom);
             }
             boom.Spawn(at, size, damage, enemyDamage, 1.5f, false, false, 1f, 0f);
