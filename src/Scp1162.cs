@@ -77,15 +77,15 @@ internal class Scp1162 : HeldLoot
         if ((scan -= Time.deltaTime) > 0f) return;
         scan = 0.2f;
         // Anything sitting in the mouth gets taken after a beat.
-        List<PhysGrabObject> in_ = LootInside(Hole, new Vector3(0.2f, 0.2f, 0.15f) * K);
+        List<PhysGrabObject> inMouth = LootInside(Hole, new Vector3(0.2f, 0.2f, 0.15f) * K);
         // Surplus valuables are never eaten.
-        in_.RemoveAll(l => l.GetComponentInChildren<SurplusValuable>());
-        inside = in_.Count > 0 ? inside + 0.2f : 0f;
+        inMouth.RemoveAll(l => l.GetComponentInChildren<SurplusValuable>());
+        inside = inMouth.Count > 0 ? inside + 0.2f : 0f;
         if (inside < 0.8f) return;
         inside = 0f;
         // Only one object is taken per trigger. Anything else in the mouth starts counting again
         // from zero.
-        PhysGrabObject eat = in_[0];
+        PhysGrabObject eat = inMouth[0];
         var det = eat.GetComponent<PhysGrabObjectImpactDetector>();
         // The impact detector's destroy path is preferred when the object has one.
         if (det != null) det.DestroyObject(false, true);
