@@ -30,12 +30,12 @@ namespace SCPItems {
 
         internal static void BuildAndRegister() {
             gulp = SlAssets.LoadSound("scp207_use");
-            GameObject loot = Build.ShopItem(PrefabName, "SCP-294 Cup",
+            GameObject item = Build.ShopItem(PrefabName, "SCP-294 Cup",
                 "A paper cup. Fill it at SCP-294: say what you'd like near the machine, then stand the cup on its tray.",
                 SemiFunc.itemType.healthPack, Plugin.CupPriceMin.Value, Plugin.CupPriceMax.Value,
                 Parts, "Items/Item Health Pack Small", CupScale);
-            loot.AddComponent<Cup294>();
-            Build.Register(loot, "SCP-294 cup");
+            item.AddComponent<Cup294>();
+            Build.Register(item, "SCP-294 cup");
         }
 
         protected override void Awake() {
@@ -619,21 +619,21 @@ namespace SCPItems {
                 Hide();
             }
 
-            bool a = Drowsy.Asleep;
+            bool asleep = Drowsy.Asleep;
             // Awake, the bar shrinks as sleep nears. Asleep, it refills as sleep passes: with 10 s
             // of sleep and 4 s left, it shows 0.6.
-            float level = a ? 1f - Drowsy.sleepLeft / Mathf.Max(1f, Plugin.RingSleepSeconds.Value) : 1f - Drowsy.drowsy;
+            float level = asleep ? 1f - Drowsy.sleepLeft / Mathf.Max(1f, Plugin.RingSleepSeconds.Value) : 1f - Drowsy.drowsy;
             if (fill) {
                 fill.rectTransform.localScale = new Vector3(Mathf.Clamp01(level), 1f, 1f);
             }
-            Color c = a ? new Color(0.55f, 0.7f, 1f, 0.85f) : new Color(0.9f, 1f, 0.92f, 0.75f);
+            Color c = asleep ? new Color(0.55f, 0.7f, 1f, 0.85f) : new Color(0.9f, 1f, 0.92f, 0.75f);
             if (fill) {
                 fill.color = c;
             }
 
             // -2 stands for the Z. Otherwise lids 0 picks frame 11, the open eye, and lids 1 picks
             // frame 0, the shut eye.
-            int f = a ? -2 : Mathf.Clamp(Mathf.RoundToInt((1f - Drowsy.Lids()) * (eyes.Length - 1)), 0, eyes.Length - 1);
+            int f = asleep ? -2 : Mathf.Clamp(Mathf.RoundToInt((1f - Drowsy.Lids()) * (eyes.Length - 1)), 0, eyes.Length - 1);
             if (f == -2 && left) {
                 // The Z bobs up and down while asleep
                 float drop = Mathf.Sin(Time.time * 2f) * 3f;
@@ -651,11 +651,11 @@ namespace SCPItems {
             }
             frame = f;
             // On waking, the bobbing Z's height is reset to 0.
-            if (a != wasAsleep && !a && left) {
+            if (asleep != wasAsleep && !asleep && left) {
                 left.rectTransform.localPosition = new Vector3(
                     left.rectTransform.localPosition.x, 0f, 0f);
             }
-            wasAsleep = a;
+            wasAsleep = asleep;
         }
 
         public override void OnDestroy() {
@@ -691,13 +691,13 @@ namespace SCPItems {
                     int upper = Mathf.RoundToInt(mid - 1.5f * Mathf.Sin(u * Mathf.PI) + lift * 1.4f);
                     int lower = Mathf.RoundToInt(mid - 1.5f * Mathf.Sin(u * Mathf.PI));
                     for (int y = lower; y <= Mathf.Max(upper, lower); y++) {
-                        bool done = y == upper || y == lower || x == 0 || x == 15;
+                        bool edge = y == upper || y == lower || x == 0 || x == 15;
                         // A filled in pupil
                         float dx = x - 7.5f, dy = y - mid;
                         // The pupil is a disc of radius 2.6 px (2.6² = 6.76). It first appears at
                         // k = 2, where open is 0.18.
                         bool pupil = open > 0.15f && dx * dx + dy * dy <= 6.76f && y <= upper;
-                        if (done || pupil) {
+                        if (edge || pupil) {
                             px[y * 16 + x] = Color.white;
                         }
                     }
