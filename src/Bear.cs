@@ -19,8 +19,8 @@ namespace SCPItems
 
         internal static void BuildAndRegister()
         {
-            var bounds = new[] { "scp2295" };
-            var item = Build.Loot("Valuable SCP-2295", Build.MediumLoot, bounds,
+            var parts = new[] { "scp2295" };
+            var item = Build.Loot("Valuable SCP-2295", Build.MediumLoot, parts,
                 ValuableVolume.Type.Medium, Plugin.BearValueMin.Value, Plugin.BearValueMax.Value);
             Build.Feel(item, "Light++", "Strong+", "Leather Medium");
             Build.Matte(item, 0f);

@@ -10,21 +10,21 @@ namespace SCPItems
 
         internal static void BuildAndRegister()
         {
-            var stand = new[] { "scp1025" };
+            var parts = new[] { "scp1025" };
             var b = Build.ShopItem(PrefabName, "SCP-1025",
                 "The Encyclopedia of Common Diseases. Read a page and you'll catch whatever's " +
                 "on it. Most of it is bad for you. Most of it.",
                 SemiFunc.itemType.tool,
                 Plugin.BookPriceMin.Value, Plugin.BookPriceMax.Value,
-                stand, "Items/Item Health Pack Small", 1.3f);
+                parts, "Items/Item Health Pack Small", 1.3f);
             // The number of reads is clamped to 1–10.
-            BatteryGraft.Add(b, Build.Bounds(stand).size.y * 1.3f, "SCP-1025",
+            BatteryGraft.Add(b, Build.Bounds(parts).size.y * 1.3f, "SCP-1025",
                 Mathf.Clamp(Plugin.BookReads.Value, 1, 10), false);
-            var bounds = Build.Bounds(stand);
+            var bounds = Build.Bounds(parts);
             // The icon frames the bounds scaled by 1.3, centred half their height up so the model
             // sits on its base.
-            var scale = bounds.size * 1.3f;
-            Build.FrameIcon(b, new Bounds(new Vector3(0, scale.y * 0.5f, 0), scale), 50f, 1.15f);
+            var size = bounds.size * 1.3f;
+            Build.FrameIcon(b, new Bounds(new Vector3(0, size.y * 0.5f, 0), size), 50f, 1.15f);
             b.AddComponent<Book>();
             Build.Register(b, "SCP-1025");
         }
