@@ -256,15 +256,15 @@ internal class CandyEffects : MonoBehaviour
 
     internal static void LocalApply(Candy c)
     {
-        CandyEffects o = Get();
+        CandyEffects effects = Get();
         // Timers are reset, not added to: a second yellow candy makes 12 s again, not 24 s.
         if (c == Candy.Yellow || c == Candy.Rainbow)
         {
-            o.speedLeft = 12f;
+            effects.speedLeft = 12f;
         }
         if (c == Candy.Blue || c == Candy.Rainbow)
         {
-            o.invincibleLeft = 6f;
+            effects.invincibleLeft = 6f;
             PlayerAvatar local = PlayerController.instance ? PlayerController.instance.playerAvatarScript : null;
             if (local && local.playerHealth)
             {

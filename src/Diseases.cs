@@ -123,8 +123,8 @@ namespace SCPItems
 
         private static void Shock(Vector3 at)
         {
-            var grab = Resources.Load<GameObject>("Items/Item Grenade Stun");
-            var stun = grab ? grab.GetComponentInChildren<ItemGrenadeStun>(true) : null;
+            var grenade = Resources.Load<GameObject>("Items/Item Grenade Stun");
+            var stun = grenade ? grenade.GetComponentInChildren<ItemGrenadeStun>(true) : null;
             if (!stun || !stun.stunExplosion) return;
             var fx = Object.Instantiate(stun.stunExplosion.gameObject, at, Quaternion.identity);
             fx.transform.parent = null;
@@ -136,8 +136,8 @@ namespace SCPItems
 
         private static void Shockwave(Vector3 at)
         {
-            var grab = Resources.Load<GameObject>("Items/Item Grenade Shockwave");
-            var wave = grab ? grab.GetComponentInChildren<ItemGrenadeShockwave>(true) : null;
+            var grenade = Resources.Load<GameObject>("Items/Item Grenade Shockwave");
+            var wave = grenade ? grenade.GetComponentInChildren<ItemGrenadeShockwave>(true) : null;
             if (!wave || !wave.shockwavePrefab) return;
             // Instantiate straight off the prefab.
             Object.Instantiate(wave.shockwavePrefab, at, Quaternion.identity);
