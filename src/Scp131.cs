@@ -33,7 +33,7 @@ namespace SCPItems
         /// </summary>
         private float bobPhase = -1f, eyeLevel = float.NaN, eyeCheck;
 
-        private string tag;
+        private string label;
         private PlayerAvatar followed;
         /// <summary>
         /// This is far in the past, so the memory window starts out expired.
@@ -147,24 +147,24 @@ namespace SCPItems
             {
                 return;
             }
-            bool upFound;
-            float up = Nearest(body.position, Vector3.up, 3f, out upFound);
+            bool roofFound;
+            float roof = Nearest(body.position, Vector3.up, 3f, out roofFound);
 
             // While circling someone, hover at their eye height above the floor under them.
             if ((eyeCheck -= Time.fixedDeltaTime) <= 0f)
             {
                 // The circled player's height is resampled every 0.25 s rather than every step.
                 eyeCheck = 0.25f;
-                var reader = circling && !circling.isDisabled ? circling : null;
-                if (reader)
+                var player = circling && !circling.isDisabled ? circling : null;
+                if (player)
                 {
-                    float peak = Nearest(reader.transform.position + Vector3.up * 0.3f, Vector3.down, 3f, out bool overHead);
+                    float theirFloor = Nearest(player.transform.position + Vector3.up * 0.3f, Vector3.down, 3f, out bool theirFloorFound);
                     // The target is the floor under the player plus their eye offset, clamped to
                     // 0.5–1.8, minus 0.06. For example, a floor at y = 0 with eyes 1.6 m up gives
                     // 1.54. Without a floor under them within 3 m, it falls back to the normal
                     // hover.
-                    eyeLevel = overHead
-                        ? peak + Mathf.Clamp(Eyes(reader).y - reader.transform.position.y, 0.5f, 1.8f) - 0.06f
+                    eyeLevel = theirFloorFound
+                        ? theirFloor + Mathf.Clamp(Eyes(player).y - player.transform.position.y, 0.5f, 1.8f) - 0.06f
                         : float.NaN;
                 }
                 else
@@ -174,9 +174,9 @@ namespace SCPItems
             }
             float eyes = float.IsNaN(eyeLevel) ? floor + Plugin.PodHover.Value : eyeLevel;
             eyes = Mathf.Min(eyes, floor + 2.2f); // a ceiling above is not a height he travels at
-            if (upFound)
+            if (roofFound)
             {
-                eyes = Mathf.Min(eyes, up - 0.3f); // never above the roof you are under
+                eyes = Mathf.Min(eyes, roof - 0.3f); // never above the roof you are under
             }
             // The floor + 0.15 minimum wins over the roof limit. The bob adds ±0.04 m with a
             // period of about 2.9 s.
@@ -244,8 +244,8 @@ namespace SCPItems
             {
                 // This is built once. For example, "Valuable SCP-131-A(Clone)" becomes
                 // "SCP-131-A". The label is only shown to the local grabber.
-                tag ??= name.Replace("(Clone)", "").Replace("Valuable ", "").Trim();
-                ItemInfoUI.instance.ItemInfoText(null, tag, false);
+                label ??= name.Replace("(Clone)", "").Replace("Valuable ", "").Trim();
+                ItemInfoUI.instance.ItemInfoText(null, label, false);
             }
 
             if (!IsHost || !SemiFunc.RunIsLevel())
@@ -342,7 +342,7 @@ namespace SCPItems
 
             // This runs before the Free check so the follow memory stays current even while the
             // orb cannot move.
-            var reader = Noticed(Plugin.PodFollowRange.Value, out float dist, out bool fresh);
+            var player = Noticed(Plugin.PodFollowRange.Value, out float dist, out bool fresh);
             if (!Free)
             {
                 return;
@@ -356,8 +356,8 @@ namespace SCPItems
                 // It goes 1.2 m past the player on the side away from the monster, shifted 0.4 m
                 // sideways, with A and B on opposite sides. With no player, it goes 3 m straight
                 // away.
-                var target = reader
-                    ? reader.transform.position + (reader.transform.position - watched).normalized * 1.2f +
+                var target = player
+                    ? player.transform.position + (player.transform.position - watched).normalized * 1.2f +
                       Vector3.Cross(Vector3.up, awayFrom.normalized) * 0.4f * side
                     : transform.position + awayFrom.normalized * 3f;
                 WalkTo(target);
@@ -366,9 +366,9 @@ namespace SCPItems
 
             facing = Vector3.zero;
             // Circle a player who is close, seen just now, and whose eyes reach the orb.
-            if (reader && fresh && dist < 4f && CanSee(reader))
+            if (player && fresh && dist < 4f && CanSee(player))
             {
-                circling = reader;
+                circling = player;
                 Stop();
                 return;
             }
@@ -381,12 +381,12 @@ namespace SCPItems
                 return;
             }
             think = Random.Range(1f, 2.5f);
-            if (reader && fresh)
+            if (player && fresh)
             {
                 // It stops 1.5 m short of the player, on the orb's side.
-                WalkTo(reader.transform.position + (transform.position - reader.transform.position).normalized * 1.5f);
+                WalkTo(player.transform.position + (transform.position - player.transform.position).normalized * 1.5f);
             }
-            else if (reader)
+            else if (player)
             {
                 // Remembered but not seen: go to where he was last seen.
                 WalkTo(seenAt);
@@ -496,7 +496,7 @@ namespace SCPItems
                 spotCheck = 0.15f;
                 // The radius sways between 1.25 and 1.75 m. The ring start turns at 18° per
                 // second, and B starts 180° opposite A.
-                float wide = 1.5f + Mathf.Sin(Time.time * 0.35f + bobPhase) * 0.25f;
+                float radius = 1.5f + Mathf.Sin(Time.time * 0.35f + bobPhase) * 0.25f;
                 float ofs = Time.time * 18f + (side > 0f ? 180f : 0f);
                 var eyes = Eyes(circling);
                 int mask = SemiFunc.LayerMaskGetVisionObstruct();
@@ -507,7 +507,7 @@ namespace SCPItems
                 for (int step = 0; step < 9; step++)
                 {
                     float heading = (ofs + step * 20f * side) * Mathf.Deg2Rad;
-                    var candidate = centre + new Vector3(Mathf.Cos(heading), 0f, Mathf.Sin(heading)) * wide;
+                    var candidate = centre + new Vector3(Mathf.Cos(heading), 0f, Mathf.Sin(heading)) * radius;
 
                     // Must be in sight of the player's eyes: too close a blocker skips the point, a farther one
                     // pulls it in front of the blocker.
@@ -598,11 +598,11 @@ namespace SCPItems
             if (alarm)
             {
                 // Look toward the monster unless it is well behind, turning at most 40 degrees.
-                var up = eye.parent.InverseTransformDirection((lookAt - eye.position).normalized);
+                var toward = eye.parent.InverseTransformDirection((lookAt - eye.position).normalized);
                 // A z above -0.5 keeps targets within about 120° of forward.
-                if (up.z > -0.5f)
+                if (toward.z > -0.5f)
                 {
-                    aim = Quaternion.RotateTowards(Quaternion.identity, Quaternion.LookRotation(up), 40f);
+                    aim = Quaternion.RotateTowards(Quaternion.identity, Quaternion.LookRotation(toward), 40f);
                 }
             }
             eye.localRotation = Quaternion.Slerp(eye.localRotation, aim, dt * 10f);
