@@ -163,7 +163,7 @@ internal class Scp504 : HeldLoot
         yield return new WaitForSeconds(delay);
         if (!target || target.isDisabled || !target.playerHealth) yield break;
         // Missed if they moved away from where it was aimed.
-        if (Vector3.Distance(Head(target), aim) > 1.2f) yield break;
+        if (Vector3.Distance(Head(target), aim) > TomatoFx.Dodge) yield break;
         target.playerHealth.HurtOther(Plugin.TomatoDamage.Value, aim, false);
     }
 
@@ -187,19 +187,18 @@ internal class Scp504 : HeldLoot
         }
         if (!thump) thump = Synth(0.18f, 90f, 0.8f, 18f);
         // The upper bound is exclusive, so this picks splat 1 to 3.
-        string name = "scp504_splat" + Random.Range(1, 4);
-        splat = SlAssets.LoadSoundCached(name);
+        splat = SlAssets.LoadSoundCached("scp504_splat" + Random.Range(1, 4));
         SlAssets.Play(thump, from, null, 0.7f, 14f);
 
         // The pulp and the mesh are loaded once, not per tomato.
         if (!pulpMat)
         {
             // A white texture lets the colour property below set the tint.
-            var red = new Texture2D(2, 2);
-            red.SetPixels(new[] { Color.white, Color.white, Color.white, Color.white });
-            red.Apply();
-            var g = GetComponentInChildren<MeshRenderer>();
-            pulpMat = SlAssets.MakeMaterial(g ? g.sharedMaterial : null, "SCP-504 Pulp", red, null);
+            var white = new Texture2D(2, 2);
+            white.SetPixels(new[] { Color.white, Color.white, Color.white, Color.white });
+            white.Apply();
+            var mr = GetComponentInChildren<MeshRenderer>();
+            pulpMat = SlAssets.MakeMaterial(mr ? mr.sharedMaterial : null, "SCP-504 Pulp", white, null);
             foreach (var prop in new[] { "_BaseColor", "_Color", "_AlbedoColor" })
                 if (pulpMat.HasProperty(prop)) pulpMat.SetColor(prop, new Color(0.62f, 0.06f, 0.03f));
         }
