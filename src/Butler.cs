@@ -20,7 +20,7 @@ internal class Butler : MonoBehaviour
     /// <summary>
     /// The wait is a half-second pause before he starts moving.
     /// </summary>
-    float age, stride, wait = 0.5f;
+    float age, stride, wait = Scp662.PickUpDelay;
     Vector3 carried;
     bool started;
     const float Height = 0.9f;
@@ -253,7 +253,7 @@ internal class Butler : MonoBehaviour
         direction.Normalize();
 
         PhysGrabObject? blocker = null; float nearest = float.MaxValue;
-        foreach (var hit in Physics.SphereCastAll(at, myRadius * Height, direction, span, ~0, QueryTriggerInteraction.Ignore))
+        foreach (var hit in Physics.SphereCastAll(at, myRadius * 0.9f, direction, span, ~0, QueryTriggerInteraction.Ignore))
         {
             var item = hit.collider.GetComponentInParent<PhysGrabObject>();
             // Doors, tumbling players, enemies and anything held are not treated as obstacles.
@@ -266,7 +266,7 @@ internal class Butler : MonoBehaviour
         if (!blocker || blocker == sidestepped) { blockedFor = 0; return false; }
         if (!Bounds(blocker, out var box)) { blockedFor = 0; return false; }
 
-        var center = (Vector3)box.center; center.y = at.y;
+        var center = box.center; center.y = at.y;
         var side = Vector3.Cross(Vector3.up, direction).normalized;
         float reach = Mathf.Max(box.extents.x, box.extents.z) + myRadius + 0.15f;
         // He tries the side away from the blocker's centre first.

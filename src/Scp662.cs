@@ -101,12 +101,12 @@ internal class Scp662 : UseItem
         {
             // Hits on the loot itself, on any player, or on something this player is holding do
             // not block the view.
-            var wall = hit.collider.GetComponentInParent<PhysGrabObject>();
-            if (wall == loot) continue;
+            var hitObject = hit.collider.GetComponentInParent<PhysGrabObject>();
+            if (hitObject == loot) continue;
             if (hit.collider.GetComponentInParent<PlayerAvatar>()) continue;
             if (hit.collider.GetComponentInParent<PlayerController>()
                 || hit.collider.GetComponentInParent<PlayerTumble>()) continue;
-            if (wall && wall.playerGrabbing.Exists(g => g && g.playerAvatar == player)) continue;
+            if (hitObject && hitObject.playerGrabbing.Exists(g => g && g.playerAvatar == player)) continue;
             return false;
         }
         return true;
@@ -148,9 +148,9 @@ internal class Scp662 : UseItem
         const int rate = 32000;
         int n = rate * 2;
         var data = new float[n];
-        var partials = (float[])[1760, 2830, 4120, 5480];
-        var levels = (float[])[0.5f, 0.3f, 0.18f, 0.10f];
-        var decays = (float[])[2.2f, 3.0f, 4.5f, 6.0f];
+        float[] partials = [1760, 2830, 4120, 5480];
+        float[] levels = [0.5f, 0.3f, 0.18f, 0.10f];
+        float[] decays = [2.2f, 3.0f, 4.5f, 6.0f];
         for (int i = 0; i < n; i++)
         {
             float t = (float)i / rate, sample = 0;
