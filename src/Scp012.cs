@@ -45,7 +45,7 @@ internal class Scp012 : HeldLoot
     /// <summary>
     /// The first whisper comes after 8 s of being held. The timer only runs while held here.
     /// </summary>
-    private float thinkIn = 8f;
+    private float whisperIn = 8f;
     private float drainIn;
     private int drops;
     private int stage;
@@ -60,9 +60,9 @@ internal class Scp012 : HeldLoot
         if (!SemiFunc.RunIsLevel() || !physGrabObject) return;
 
         // The book whispers to whoever holds it, every 30 to 50 seconds.
-        if (physGrabObject.grabbedLocal && (thinkIn -= Time.deltaTime) <= 0f)
+        if (physGrabObject.grabbedLocal && (whisperIn -= Time.deltaTime) <= 0f)
         {
-            thinkIn = UnityEngine.Random.Range(30f, 50f);
+            whisperIn = UnityEngine.Random.Range(30f, 50f);
             var me = PlayerAvatar.instance;
             if (me) SlAssets.Play(speech[UnityEngine.Random.Range(0, speech.Length)], me.transform.position, me.transform, 0.5f, 4f);
         }

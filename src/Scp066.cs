@@ -251,23 +251,23 @@ internal class Scp066 : Creature
     // reaches past that: it is company, not a chase.
     private void Decide()
     {
-        think = Random.Range(Scale, 4f);
+        think = Random.Range(1.5f, 4f);
 
         var near = NearestPlayer(Plugin.YarnFollowRange.Value, out var distance);
         if (near && distance > 2f)
         {
             var away = transform.position - near.transform.position;
             away.y = 0f;
-            // The target sits Scale away from the player on the yarn's own side, so it approaches
+            // The target sits 1.5 m away from the player on the yarn's own side, so it approaches
             // without pushing into them.
-            WalkTo(near.transform.position + away.normalized * Scale);
-            think = Scale;
+            WalkTo(near.transform.position + away.normalized * 1.5f);
+            think = 1.5f;
         }
         else if (!near && Random.value < 0.3f)
         {
             WalkTo(transform.position +
                    Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) *
-                   Vector3.forward * Random.Range(Scale, 4f));
+                   Vector3.forward * Random.Range(1.5f, 4f));
         }
         else
         {
