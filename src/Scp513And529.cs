@@ -204,8 +204,8 @@ namespace SCPItems
 
             shownFor += dt;
             float dist = Vector3.Distance(me.transform.position, copy.transform.position);
-            var toU = eye - cam.position;
-            float off = Vector3.Angle(cam.forward, toU);
+            var toHer = eye - cam.position;
+            float off = Vector3.Angle(cam.forward, toHer);
             bool seen = Clear(cam.position, eye);
             var cc = cam.GetComponent<Camera>();
             // Without a Camera component she counts as centred on screen, and in front of the view
