@@ -43,7 +43,7 @@ namespace SCPItems
     /// </summary>
     class VaseLoot : MonoBehaviour
     {
-        PhysGrabObject held;
+        PhysGrabObject physGrabObject;
         /// <summary>
         /// Broke and an extraction-time OnDestroy can both fire. This flag lets only the first
         /// spawn fog.
@@ -52,7 +52,7 @@ namespace SCPItems
 
         void Start()
         {
-            held = GetComponent<PhysGrabObject>();
+            physGrabObject = GetComponent<PhysGrabObject>();
             PhysGrabObjectImpactDetector impact = GetComponent<PhysGrabObjectImpactDetector>();
             if (impact)
             {
@@ -62,7 +62,7 @@ namespace SCPItems
 
         void Update()
         {
-            if (held && held.grabbedLocal && ItemInfoUI.instance)
+            if (physGrabObject && physGrabObject.grabbedLocal && ItemInfoUI.instance)
             {
                 ItemInfoUI.instance.ItemInfoText(null, "SCP-244-A");
             }
@@ -85,7 +85,7 @@ namespace SCPItems
             fogged = true;
             Plugin.Log.LogInfo("SCP-244-A extracted: the fog comes out.");
             // No follow target, since the vase is gone, so the fog stays where it was released.
-            FogCloud.Spawn(held ? held.centerPoint : transform.position, null, Plugin.VaseFogSeconds.Value);
+            FogCloud.Spawn(physGrabObject ? physGrabObject.centerPoint : transform.position, null, Plugin.VaseFogSeconds.Value);
         }
 
         void Broke()
